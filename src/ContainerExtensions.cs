@@ -42,6 +42,7 @@ namespace Sitecore.ZalneVio.Serialization.Client
       serviceCollection.TryAddSingleton<IRoleSerializationFormatter, YamlRoleSerializationFormatter>();
       serviceCollection.TryAddTransient<IContentPublisher, DataserviceContentPublisher>();
       serviceCollection.TryAddTransient<ISitecoreApiClient, SitecoreApiClient>();
+      serviceCollection.TryAddTransient<Func<ISitecoreApiClient>>(provider => provider.GetRequiredService<ISitecoreApiClient>);
       serviceCollection.TryAddTransient<ITreeSyncOperationFactory, TreeSyncOperationFactory>();
       serviceCollection.AddModuleFileJsonSchemaPart<SerializationModuleConfiguration>();
       serviceCollection.TryAddTransient<IModuleGuard, ModuleGuard>();

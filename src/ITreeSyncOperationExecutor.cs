@@ -12,11 +12,11 @@ namespace Sitecore.ZalneVio.Serialization.Client
     /// This overload has no force flag. The overload below takes the same arguments plus force.
     /// </summary>
     [Obsolete]
-    Task<(long add, long count, List<string> progressLogoutput)> ExecuteTreeSyncOperation(TreeSyncOperation operation, bool whatIf, bool performValidation, SyncDirection direction, CancellationToken cancellationToken);
+    Task<(long NodesProcessed, long CommandsExecuted, List<string> processedItemsIds)> ExecuteTreeSyncOperation(TreeSyncOperation operation, bool whatIf, bool performValidation, SyncDirection direction, CancellationToken cancellationToken);
 
     /// <summary>
-    /// The result holds two counts and the lines written to the progress log.
+    /// The result holds the nodes processed, the commands executed and the IDs of the processed items.
     /// </summary>
-    Task<(long add, long count, List<string> progressLogoutput)> ExecuteTreeSyncOperation(TreeSyncOperation operation, bool whatIf, bool performValidation, bool force, SyncDirection direction, CancellationToken cancellationToken);
+    Task<(long NodesProcessed, long CommandsExecuted, List<string> processedItemsIds)> ExecuteTreeSyncOperation(TreeSyncOperation operation, bool whatIf, bool performValidation, bool force, SyncDirection direction, CancellationToken cancellationToken);
   }
 }

@@ -74,7 +74,7 @@ namespace Sitecore.ZalneVio.Serialization.Client
         throw new ArgumentNullException(nameof(destinationDataStore));
       }
 
-      if (subtree.Scope == TreeScope.Item)
+      if (subtree.Scope == TreeScope.SingleItem)
       {
         // Without force a missing source root throws SourceMissingException; with force it yields
         // null.
@@ -113,7 +113,7 @@ namespace Sitecore.ZalneVio.Serialization.Client
 
     private async Task<CommandBuilderResult> GenerateCommandsForTree(TreeSpec subtree, ITreeDataStore sourceDataStore, ITreeDataStore destinationDataStore, bool force, CancellationToken cancellationToken)
     {
-      var recursive = subtree.Scope == TreeScope.Children || subtree.Scope == TreeScope.Descendants;
+      var recursive = subtree.Scope == TreeScope.ItemAndDescendants || subtree.Scope == TreeScope.ChildrenOnly;
       long nodesProcessed = 0;
       var processQueue = new Queue<IItemTreeNode>();
       var commands = new List<IItemCommand>();
@@ -122,7 +122,7 @@ namespace Sitecore.ZalneVio.Serialization.Client
 
       var dataflow = this.CreateProcessDataflow(subtree, destinationDataStore, commands, recycleCommands, cancellationToken);
 
-      // Only roots that the spec itself includes are queued; with Descendants scope the roots are
+      // Only roots that the spec itself includes are queued; with ChildrenOnly scope the roots are
       // the children of the spec path, so the path item is not compared.
       foreach (var rootItem in (await this.FetchRootSourceNodes(subtree, sourceDataStore, force, cancellationToken)).Where(rootItem => subtree.IncludesPath(rootItem.Value.Path)))
       {
@@ -181,7 +181,7 @@ namespace Sitecore.ZalneVio.Serialization.Client
 
     private async Task<IEnumerable<IItemTreeNode>> FetchRootSourceNodes(TreeSpec spec, ITreeDataStore sourceDataStore, bool force, CancellationToken cancellationToken)
     {
-      if (spec.Scope == TreeScope.Descendants)
+      if (spec.Scope == TreeScope.ChildrenOnly)
       {
         return await sourceDataStore.GetChildren(spec.Path, cancellationToken);
       }
@@ -320,10 +320,10 @@ namespace Sitecore.ZalneVio.Serialization.Client
       }
       
       // Iterating backwards keeps indices valid while removing. When push rules apply, any orphan
-      // whose operations are not None is kept in the destination.
+      // whose operations do not allow deletes (CreateUpdateAndDelete) is kept in the destination.
       for (var i = orphans.Count - 1; i >= 0; i--)
       {
-        if (_applyAllowedPushOperations && subtree.GetAllowedPushOperationsForItem(orphans[i].Value.Path) != AllowedPushOperations.None)
+        if (_applyAllowedPushOperations && subtree.GetAllowedPushOperationsForItem(orphans[i].Value.Path) != AllowedPushOperations.CreateUpdateAndDelete)
         {
           orphans.RemoveAt(i);
         }

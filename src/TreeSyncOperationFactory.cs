@@ -28,6 +28,15 @@ namespace Sitecore.ZalneVio.Serialization.Client
         private readonly IModuleGuard _moduleGuard;
         private readonly ITreeSyncOperationBuilder _treeSyncOperationBuilder;
 
+        public TreeSyncOperationFactory(Func<ISitecoreApiClient> apiClientFactory, ILoggerFactory loggerFactory, IModuleGuard moduleGuard, ITreeSyncOperationBuilder treeSyncOperationBuilder)
+        {
+            _apiClientFactory = apiClientFactory;
+            _loggerFactory = loggerFactory;
+            _logger = loggerFactory.CreateLogger<TreeSyncOperationFactory>();
+            _moduleGuard = moduleGuard;
+            _treeSyncOperationBuilder = treeSyncOperationBuilder;
+        }
+
         public TreeSyncOperationCollection CreateWithFilesOnly(
             SerializationModuleConfigurationCollection moduleConfigurations,
             SerializationRootConfiguration serializationRootConfiguration)

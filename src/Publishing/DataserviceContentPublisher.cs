@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using GraphQL;
 using GraphQL.Client;
 using GraphQL.Common.Request;
 using Microsoft.Extensions.Logging;
@@ -77,6 +76,12 @@ query{
 
     private readonly ILogger _logger;
     private readonly Func<ISitecoreApiClient> _apiClientFactory;
+
+    public DataserviceContentPublisher(ILogger<DataserviceContentPublisher> logger, Func<ISitecoreApiClient> apiClientFactory)
+    {
+      _logger = logger;
+      _apiClientFactory = apiClientFactory;
+    }
 
     public async Task<long> PublishContent(EnvironmentConfiguration environmentConfig,
       IEnumerable<string> languagesToPublish, string pathToPublish, CancellationToken cancellationToken = default,

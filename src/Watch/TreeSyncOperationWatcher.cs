@@ -120,7 +120,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
                     // A full pull covers every subtree; otherwise only the subtrees touched by the
                     // included changes are covered.
                     var targetTrees = needsFullPull ? _operation.Subtrees : ConvertHistoryToTreeSpecs(includedChanges, _operation.Subtrees);
-                    var discoveredCommands = new Queue<IItemCommand>((await _operation.DiscoverCommands(includedOnly: false, targetTrees, cancellationToken).ConfigureAwait(false)).SelectMany(c => c.Commands));
+                    var discoveredCommands = new Queue<IItemCommand>((await _operation.DiscoverCommands(applyAllowedPushOperations: false, targetTrees, cancellationToken).ConfigureAwait(false)).SelectMany(c => c.Commands));
                     _logger.LogTrace($"Discovered {discoveredCommands.Count} commands.");
 
                     if (discoveredCommands.Count > 0)

@@ -17,7 +17,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem
         private readonly ILoggerFactory _loggerFactory;
         private readonly bool _useDebugSignatures;
 
-        public FilesystemDataRepositoryFactory(ILoggerFactory loggerFactory, bool useDebugSignatures)
+        public FilesystemDataRepositoryFactory(ILoggerFactory loggerFactory, bool useDebugSignatures = false)
         {
             _loggerFactory = loggerFactory;
             _useDebugSignatures = useDebugSignatures;

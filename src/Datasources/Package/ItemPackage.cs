@@ -9,7 +9,6 @@ using Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem;
 using Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Configuration;
 using Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatting;
 using Sitecore.ZalneVio.Serialization.Client.Filtering;
-using Sitecore.ZalneVio.Serialization.Client.Utils;
 using Sitecore.ZalneVio.Serialization.Models;
 using Sitecore.ZalneVio.Serialization.Models.Roles;
 

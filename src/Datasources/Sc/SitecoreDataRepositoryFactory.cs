@@ -24,7 +24,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc
         private readonly EnvironmentConfiguration _endpointConfiguration;
         private readonly bool _useDebugSignatures;
 
-        public SitecoreDataRepositoryFactory(ILoggerFactory loggerFactory, Func<ISitecoreApiClient> apiClientFactory, EnvironmentConfiguration endpointConfiguration, bool useDebugSignatures)
+        public SitecoreDataRepositoryFactory(ILoggerFactory loggerFactory, Func<ISitecoreApiClient> apiClientFactory, EnvironmentConfiguration endpointConfiguration, bool useDebugSignatures = false)
         {
             _loggerFactory = loggerFactory;
             this._apiClientFactory = apiClientFactory;
@@ -43,7 +43,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc
         {
             // Subtrees and fieldFilter are accepted for the interface but not passed to the
             // executor.
-            return new SitecoreCommandExecutor(CreateApiClient(), databaseName: databaseName, _loggerFactory.CreateLogger<SitecoreCommandExecutor>());
+            return new SitecoreCommandExecutor(CreateApiClient(), destinationDatabaseName: databaseName, _loggerFactory.CreateLogger<SitecoreCommandExecutor>());
         }
 
         /// <summary>

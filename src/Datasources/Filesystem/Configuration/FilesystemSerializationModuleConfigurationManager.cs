@@ -35,7 +35,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Configur
         (JsonConverter) new FilesystemSerializationModuleConfigurationManager.FilesystemTreeSpecRuleConverter(),
         (JsonConverter) new StringEnumConverter()
       },
-      Formatting = Formatting.Indented,
+      Formatting = Newtonsoft.Json.Formatting.Indented,
       ContractResolver = (Newtonsoft.Json.Serialization.IContractResolver) new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver(),
       NullValueHandling = NullValueHandling.Ignore
     };

@@ -45,7 +45,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       preprocessorPipeline.ThrowIfNull<IReadOnlyList<IExecutionPreprocessor>>(nameof (preprocessorPipeline));
       // Commands are handed over in batches of 26, and the commands inside one batch run strictly
       // one after another.
-      await this.ExecuteCommandsInSerialBatches<IItemCommand>(commands, 26, 4, preprocessorPipeline, new Func<IReadOnlyList<IItemCommand>, Task>(async commandBatch =>
+      await this.ExecuteCommandsInSerialBatches(commands, 26, 4, preprocessorPipeline, new Func<IReadOnlyList<IItemCommand>, Task>(async commandBatch =>
       {
         foreach (IItemCommand command in (IEnumerable<IItemCommand>) commandBatch)
           await this.ExecuteCommand(command, cancellationToken).ConfigureAwait(false);

@@ -169,11 +169,11 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
         List<Guid> guidList = new List<Guid>();
         foreach (IFilesystemItemMetadata filesystemItemMetadata1 in (IEnumerable<IFilesystemItemMetadata>) itemDictionary.Values)
         {
-          // The subtree root has no parent inside the subtree, and with SelfAndImmediateChildren
-          // scope the root's direct children need none either, so both are skipped.
+          // The subtree root has no parent inside the subtree, and with ChildrenOnly scope the
+          // root is not serialized, so the root's direct children need none either; both are skipped.
           if (!filesystemItemMetadata1.Path.Equals(subtree.Path))
           {
-            if (subtree.Scope != TreeScope.SelfAndImmediateChildren || !filesystemItemMetadata1.Path.CreateParentPath().Equals(subtree.Path))
+            if (subtree.Scope != TreeScope.ChildrenOnly || !filesystemItemMetadata1.Path.CreateParentPath().Equals(subtree.Path))
             {
               IFilesystemItemMetadata filesystemItemMetadata2;
               if (!itemDictionary.TryGetValue(filesystemItemMetadata1.ParentId, out filesystemItemMetadata2))
@@ -218,7 +218,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
       List<Guid> guidList = new List<Guid>();
       foreach (IFilesystemItemMetadata filesystemItemMetadata in (IEnumerable<IFilesystemItemMetadata>) itemDictionary.Values)
       {
-        if (!subtree.IncludesPath(filesystemItemMetadata.Path, (IPredicate<ItemPath>) null))
+        if (!subtree.IncludesPath(filesystemItemMetadata.Path, null))
         {
           guidList.Add(filesystemItemMetadata.Id);
           this.LogNonIncludedItem(subtree, filesystemItemMetadata, fix);

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Sitecore.ZalneVio.Logging;
+using Sitecore.ZalneVio.Serialization.Logging;
 
 namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc.Execution
 {

@@ -67,8 +67,8 @@ mutation($commands: [ItemCommand!]!, $logLevel: SerializationResultLogLevel) {
             // that would follow it.
             await ExecuteCommandsInSerialBatches(
                 commands,
-                executionBatchSize: 26,
-                operationsPerCommand: 1,
+                batchSize: 26,
+                maxQueuedBatches: 1,
                 preprocessorPipeline,
                 async commandBatch =>
                 {

@@ -558,7 +558,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc.Query
           TreeScope.SingleItem => "SINGLE_ITEM",
           TreeScope.ItemAndChildren => "ITEM_AND_CHILDREN",
           TreeScope.ItemAndDescendants => "ITEM_AND_DESCENDANTS",
-          TreeScope.Descendants => "ITEM_AND_DESCENDANTS",
+          TreeScope.ChildrenOnly => "ITEM_AND_DESCENDANTS",
           _ => throw new InvalidOperationException("Unmapped enum value")
         };
 
