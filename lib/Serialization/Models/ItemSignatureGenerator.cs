@@ -10,7 +10,8 @@ namespace Sitecore.ZalneVio.Serialization.Models
     /// <summary>
     /// The data signature of an item: a readable base built from the item's data in a fixed order
     /// (fields by ID, languages ordinally, versions by number; empty languages left out), and its
-    /// hash. Equal data gives an equal signature wherever it was read from.
+    /// hash. Equal data gives an equal signature wherever it was read from. Where the item sits
+    /// (parent and path) is left out: moves and renames are found by their own comparisons.
     /// </summary>
     public static class ItemSignatureGenerator
     {
@@ -19,9 +20,7 @@ namespace Sitecore.ZalneVio.Serialization.Models
             item.ThrowIfNull(nameof(item));
             var builder = new StringBuilder();
             builder.Append("ID:").Append(Format(item.Id)).Append('\n');
-            builder.Append("Parent:").Append(Format(item.ParentId)).Append('\n');
             builder.Append("Template:").Append(Format(item.TemplateId)).Append('\n');
-            builder.Append("Path:").Append(item.Path?.ToPathString()).Append('\n');
             builder.Append("Branch:").Append(Format(item.BranchId)).Append('\n');
             AppendFields(builder, "Shared", item.SharedFields, includeNameHints);
 

@@ -45,15 +45,14 @@ namespace Sitecore.ZalneVio.Serialization.Models.Mutable
         public IReadOnlyList<MutableItemData> Children => _children;
 
         /// <summary>
-        /// The signature of the current data, unless one was set.
+        /// Always the signature of the current data, so a change made after a sync is seen; a value
+        /// set from outside is not kept.
         /// </summary>
         public string DataSignature
         {
-            get => _dataSignature ?? ItemSignatureGenerator.CreateSignature(ItemSignatureGenerator.CreateDataSignatureBase(this, false));
-            set => _dataSignature = value;
+            get => ItemSignatureGenerator.CreateSignature(ItemSignatureGenerator.CreateDataSignatureBase(this, false));
+            set { }
         }
-
-        private string _dataSignature;
 
         IEnumerable<IItemFieldValue> IItemData.SharedFields => SharedFields;
 
