@@ -7,8 +7,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
     /// <summary>
     /// Records what is logged, so a test can look for the explanation it expects.
     /// </summary>
-    internal sealed class ListLogger : ILogger
+    internal sealed class ListLogger : ILogger, ILoggerProvider
     {
+        public ILogger CreateLogger(string categoryName) => this;
+
+        public void Dispose()
+        {
+        }
+
         public List<(LogLevel Level, string Message)> Entries { get; } = new List<(LogLevel, string)>();
 
         public IDisposable BeginScope<TState>(TState state) => null;
