@@ -34,6 +34,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             await WriteItem(Path.Combine(folder, "Home.yml"), home, Guid.NewGuid(), "/sitecore/content/Home");
             await WriteItem(Path.Combine(folder, "Home", "About.yml"), about, home, "/sitecore/content/Home/About");
             await WriteItem(Path.Combine(folder, "Home", "Products.yml"), products, home, "/sitecore/content/Home/Products");
+            await WriteItem(Path.Combine(folder, "Home", "What%3F.yml"), Guid.NewGuid(), home, "/sitecore/content/Home/What?");
             await WriteItem(Path.Combine(folder, "Home", "About2.yml"), about, home, "/sitecore/content/Home/About2");
             File.SetLastWriteTimeUtc(Path.Combine(folder, "Home", "About2.yml"), DateTime.UtcNow.AddDays(-1));
             await WriteItem(Path.Combine(folder, "Home", "Products2.yml"), Guid.NewGuid(), home, "/sitecore/content/Home/Products");
@@ -61,7 +62,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
 
             Assert.True(await executor.ExecuteTreeSyncOperationValidation(operation, false, false));
             Assert.DoesNotContain(logger.Entries, entry => entry.Level >= LogLevel.Warning);
-            Assert.Equal(new[] { "Home.yml", "Home/About.yml", "Home/Contact.yml", "Home/Products.yml" },
+            Assert.Equal(new[] { "Home.yml", "Home/About.yml", "Home/Contact.yml", "Home/Products.yml", "Home/What%3F.yml" },
                 Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(folder, file).Replace('\\', '/')).Where(file => !file.StartsWith('.')).OrderBy(file => file, StringComparer.Ordinal));
         }
     }
