@@ -90,3 +90,75 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
         }
     }
 }
+
+namespace Sitecore.ZalneVio.Serialization.Client.Tests
+{
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using CmServer;
+    using Microsoft.AspNetCore.Builder;
+    using Microsoft.Extensions.DependencyInjection;
+    using Microsoft.Extensions.Logging;
+    using Sitecore.ZalneVio.Configuration.Models;
+    using Sitecore.ZalneVio.Serialization.Client.Configuration;
+    using Xunit;
+
+    /// <summary>
+    /// The CM server stand-in, started in this process on 127.0.0.1 with the shipped seed, and a
+    /// client wired as AddSerialization wires it.
+    /// </summary>
+    internal sealed class StandIn : IAsyncDisposable
+    {
+        private WebApplication _app;
+
+        public ServiceProvider Services { get; } = new ServiceCollection().AddLogging().AddSerialization().BuildServiceProvider();
+
+        public ContentStore Store => _app.Services.GetRequiredService<ContentStore>();
+
+        public EnvironmentConfiguration Endpoint { get; private set; }
+
+        public ITreeSyncOperationFactory Factory => Services.GetRequiredService<ITreeSyncOperationFactory>();
+
+        public TreeSyncOperationExecutor Executor => new TreeSyncOperationExecutor(Services.GetRequiredService<ILoggerFactory>());
+
+        public static async Task<StandIn> Start()
+        {
+            var (app, address) = await CmServerHost.StartAsync(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+            return new StandIn { _app = app, Endpoint = new EnvironmentConfiguration { Name = "standin", Host = address } };
+        }
+
+        /// <summary>
+        /// Runs one command on the server as the client would send it, and expects it to succeed.
+        /// </summary>
+        public void Change(string command, int item, string data, int parent = 0, string database = "master")
+        {
+            var result = Store.Execute(new[]
+            {
+                new Dictionary<string, object> { ["command"] = command, ["itemID"] = Id(item).ToString(), ["parentID"] = Id(parent).ToString(), ["database"] = database, ["data"] = data },
+            }).Single();
+            Assert.True(result.Success, result.Messages.First().Message);
+        }
+
+        public static Guid Id(int item) => Guid.Parse($"10000000-0000-0000-0000-{item:D12}");
+
+        public async Task<long> Sync(SerializationModuleConfigurationCollection modules, SerializationRootConfiguration root, SyncDirection direction, bool whatIf = false, bool force = false, bool validate = true, bool debug = false)
+        {
+            long commands = 0;
+            foreach (var operation in Factory.CreateBetweenSitecoreAndFiles(Endpoint, modules, root, direction, debug))
+            {
+                commands += (await Executor.ExecuteTreeSyncOperation(operation, whatIf, validate, force, direction, CancellationToken.None)).CommandsExecuted;
+            }
+
+            return commands;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Services.DisposeAsync();
+            await _app.DisposeAsync();
+        }
+    }
+}

@@ -18,7 +18,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
 
         public Guid? BlobId { get; set; }
 
-        Guid IItemFieldValue.FieldId => Id;
+        public Guid FieldId => Id;
 
         public int CompareTo(YamlFieldValue other) => Id.CompareTo(other.Id);
 
