@@ -114,7 +114,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
     {
         private WebApplication _app;
 
-        public ServiceProvider Services { get; } = new ServiceCollection().AddLogging().AddSerialization().BuildServiceProvider();
+        public StandIn()
+        {
+            Services = new ServiceCollection().AddLogging(builder => builder.AddProvider(Log).SetMinimumLevel(LogLevel.Information)).AddSerialization().BuildServiceProvider();
+        }
+
+        public ListLogger Log { get; } = new ListLogger();
+
+        public ServiceProvider Services { get; }
 
         public ContentStore Store => _app.Services.GetRequiredService<ContentStore>();
 

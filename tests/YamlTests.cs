@@ -60,9 +60,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
         {
             using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(content));
 
-            var error = await Assert.ThrowsAsync<InvalidDataException>(() => new YamlSerializationFormatter().ReadSerializedItem(stream, "/x/Broken.yml", 0));
+            var error = await Assert.ThrowsAsync<YamlFormatException>(() => new YamlSerializationFormatter().ReadSerializedItem(stream, "/x/Broken.yml", 0));
 
-            Assert.Contains("/x/Broken.yml", Assert.IsType<YamlFormatException>(error.InnerException).Message);
+            Assert.Contains("/x/Broken.yml", error.Message);
         }
 
         [Fact]

@@ -233,10 +233,11 @@ namespace CmServer
                 case "update_field":
                     var fields = GetFieldList(item, (string)data["language"], (int?)data["version"]);
                     var fieldId = (Guid)data["fieldId"];
+                    var nameHint = fields.FirstOrDefault(field => field.FieldId == fieldId)?.NameHint;
                     fields.RemoveAll(field => field.FieldId == fieldId);
                     if (command == "update_field")
                     {
-                        fields.Add(new MutableItemFieldValue { FieldId = fieldId, Value = (string)data["value"], BlobId = (Guid?)data["blobId"] });
+                        fields.Add(new MutableItemFieldValue { FieldId = fieldId, NameHint = nameHint, Value = (string)data["value"], BlobId = (Guid?)data["blobId"] });
                     }
 
                     return;

@@ -34,7 +34,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
             }
             catch (InvalidOperationException ex)
             {
-                throw new InvalidDataException($"Could not read serialized role {serializedRoleId}.", new YamlFormatException($"{serializedRoleId} is not a valid serialized role: {ex.Message}", ex));
+                throw new YamlFormatException($"{serializedRoleId} is not a valid serialized role: {ex.Message}", ex);
             }
         }
 

@@ -26,8 +26,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
         public string Extension => ".yml";
 
         /// <summary>
-        /// A file that cannot be read throws InvalidDataException whose inner YamlFormatException
-        /// names the file and holds the reader's detail.
+        /// A file that cannot be read throws YamlFormatException, which names the file and holds the
+        /// reader's detail as its inner exception.
         /// </summary>
         public async Task<IFilesystemItemData> ReadSerializedItem(Stream dataStream, string serializedItemId, long position, CancellationToken cancellationToken = default)
         {
@@ -44,7 +44,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is FormatException || ex is InvalidDataException || ex is OverflowException)
             {
-                throw new InvalidDataException($"Could not read serialized item {serializedItemId}.", new YamlFormatException($"{serializedItemId} is not a valid serialized item: {ex.Message}", ex));
+                throw new YamlFormatException($"{serializedItemId} is not a valid serialized item: {ex.Message}", ex);
             }
 
             return new YamlFilesystemItemData(item, serializedItemId, position);
