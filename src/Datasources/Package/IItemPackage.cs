@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,7 +21,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Package
         string EntryPath { get; }
     }
 
-    public interface IItemPackage
+    public interface IItemPackage : IDisposable
     {
         string Name { get; }
 

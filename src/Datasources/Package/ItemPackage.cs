@@ -108,7 +108,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Package
                 RootConfiguration rootConfig;
                 using (Stream rootStream = rootEntry.Open())
                 {
-                    rootConfig = await _serializationConfigurationManager.ReadRootConfiguration(rootStream, null, null).ConfigureAwait(false);
+                    // The root's path is that of its entry, so "~/" module paths resolve inside the package.
+                    rootConfig = await _serializationConfigurationManager.ReadRootConfiguration(rootStream, "package:/" + _rootConfigEntryName, null).ConfigureAwait(false);
                 }
 
                 _logger.LogTrace($"Loaded package root configuration. Found {rootConfig?.Modules.Count ?? 0} module configurations.");
