@@ -138,6 +138,15 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
         }
 
         /// <summary>
+        /// Stops the server and starts a fresh one, from the seed, on the same address.
+        /// </summary>
+        public async Task Restart()
+        {
+            await _app.DisposeAsync();
+            (_app, _) = await CmServerHost.StartAsync(Path.Combine(AppContext.BaseDirectory, "seed.json"), Endpoint.Host.ToString());
+        }
+
+        /// <summary>
         /// Runs one command on the server as the client would send it, and expects it to succeed.
         /// </summary>
         public void Change(string command, int item, string data, int parent = 0, string database = "master")

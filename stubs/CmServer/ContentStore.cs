@@ -101,7 +101,8 @@ namespace CmServer
 
         /// <summary>
         /// Copies the item at the path and its descendants (or only the given items) from master into
-        /// the target's database, in the given languages or all of them.
+        /// the target's database, in the given languages or all of them. A publish to an unknown
+        /// target fails.
         /// </summary>
         public PublishJob Publish(string path, IReadOnlyCollection<string> languages, IReadOnlyCollection<string> itemIds, string target)
         {
@@ -110,7 +111,7 @@ namespace CmServer
                 target ??= _targets.Keys.First();
                 if (!_targets.TryGetValue(target, out var targetDatabase))
                 {
-                    throw new InvalidOperationException($"Unknown publishing target {target}.");
+                    return new PublishJob { Id = Guid.NewGuid().ToString("N"), StateCode = PublishJob.Failed };
                 }
 
                 var items = itemIds != null && itemIds.Count > 0
@@ -137,7 +138,7 @@ namespace CmServer
                     return new PublishJob { Id = id, StateCode = PublishJob.Unknown };
                 }
 
-                job.StateCode = PublishJob.Completed;
+                job.StateCode = job.StateCode == PublishJob.Failed ? PublishJob.Failed : PublishJob.Completed;
                 return job;
             }
         }
@@ -277,8 +278,11 @@ namespace CmServer
 
         private bool CopyTo(MutableItemData source, string database, IReadOnlyCollection<string> languages)
         {
+            bool Unpublished(IItemLanguage language) => languages != null && languages.Count > 0 && !languages.Contains(language.Language, StringComparer.OrdinalIgnoreCase);
             var items = GetDatabase(database);
             var fresh = ParseItem(ItemView.ToJson(new ItemView(source, new HashSet<Guid>())), null);
+            fresh.UnversionedFields.RemoveAll(Unpublished);
+            fresh.Versions.RemoveAll(Unpublished);
             if (!items.TryGetValue(source.Id, out var copy))
             {
                 if (!items.TryGetValue(source.ParentId, out var parent))
@@ -292,15 +296,14 @@ namespace CmServer
                 return true;
             }
 
-            bool Published(IItemLanguage language) => languages == null || languages.Count == 0 || languages.Contains(language.Language, StringComparer.OrdinalIgnoreCase);
             copy.Name = fresh.Name;
             copy.TemplateId = fresh.TemplateId;
             copy.SharedFields.Clear();
             copy.SharedFields.AddRange(fresh.SharedFields);
-            copy.UnversionedFields.RemoveAll(Published);
-            copy.UnversionedFields.AddRange(fresh.UnversionedFields.Where(Published));
-            copy.Versions.RemoveAll(version => Published(version));
-            copy.Versions.AddRange(fresh.Versions.Where(version => Published(version)));
+            copy.UnversionedFields.RemoveAll(language => !Unpublished(language));
+            copy.UnversionedFields.AddRange(fresh.UnversionedFields);
+            copy.Versions.RemoveAll(version => !Unpublished(version));
+            copy.Versions.AddRange(fresh.Versions);
             Record(database, copy, HistoryActions.Update, null);
             return true;
         }
@@ -443,7 +446,7 @@ namespace CmServer
 
     public class PublishJob
     {
-        public const int Unknown = 0, Running = 2, Completed = 3;
+        public const int Unknown = 0, Running = 2, Completed = 3, Failed = 4;
 
         public string Id { get; set; }
 

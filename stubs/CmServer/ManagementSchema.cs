@@ -182,7 +182,7 @@ namespace CmServer
             Field<StringGraphType>("id").Resolve(context => context.Source.Id);
             Field<LongGraphType>("processedCount").Resolve(context => context.Source.ProcessedCount);
             Field<IntGraphType>("stateCode").Resolve(context => context.Source.StateCode);
-            Field<StringGraphType>("stateName").Resolve(context => context.Source.StateCode switch { PublishJob.Completed => "Completed", PublishJob.Running => "Running", _ => "Unknown" });
+            Field<StringGraphType>("stateName").Resolve(context => context.Source.StateCode switch { PublishJob.Completed => "Completed", PublishJob.Running => "Running", PublishJob.Failed => "Failed", _ => "Unknown" });
         }
     }
 }
