@@ -2,6 +2,10 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using GraphQL.Common.Request;
+using Sitecore.ZalneVio.Configuration.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Sitecore.ZalneVio.Configuration;
@@ -50,6 +54,37 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
 
             var primary = Assert.IsType<CompressionAwareHttpClientHandler>(handler);
             Assert.Equal(DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli, primary.AutomaticDecompression);
+        }
+
+        private sealed class RefusingHandler : DelegatingHandler
+        {
+            public int Requests { get; private set; }
+
+            public string Authorization { get; private set; }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Requests++;
+                Authorization = request.Headers.Authorization?.ToString();
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Forbidden) { RequestMessage = request });
+            }
+        }
+
+        [Fact]
+        public async Task ApiClient_SendsTheAccessToken_AndReportsARefusalWithoutRetrying()
+        {
+            var refusing = new RefusingHandler();
+            var services = new ServiceCollection().AddLogging().AddSerialization();
+            services.AddHttpClient("Sitecore.Serialization").AddHttpMessageHandler(() => refusing);
+            using var provider = services.BuildServiceProvider();
+            var client = provider.GetRequiredService<ISitecoreApiClient>();
+            client.Endpoint = new EnvironmentConfiguration { Name = "cm", Host = new Uri("http://127.0.0.1:9"), AccessToken = "secret" };
+
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => client.RunQuery("/sitecore/api/management", new GraphQLRequest { Query = "{ listOfTargets }" }));
+
+            Assert.Equal(HttpStatusCode.Forbidden, error.StatusCode);
+            Assert.Equal("Bearer secret", refusing.Authorization);
+            Assert.Equal(1, refusing.Requests);
         }
 
         private static FilesystemTreeSpec CreateSpec(TreeScope scope = TreeScope.ItemAndDescendants)
