@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Sitecore.ZalneVio.Client;
 using Sitecore.ZalneVio.Serialization.Client.Execution;
 using Sitecore.ZalneVio.Serialization.Client.Query;
 
