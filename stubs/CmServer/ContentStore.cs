@@ -70,10 +70,7 @@ namespace CmServer
                 }
                 else if (scope == "ITEM_AND_DESCENDANTS")
                 {
-                    for (var i = 0; i < results.Count; i++)
-                    {
-                        results.AddRange(results[i].Children);
-                    }
+                    results = SelfAndDescendants(root);
                 }
 
                 return results.Select(item => new ItemView(item, excluded)).ToList();
@@ -116,7 +113,7 @@ namespace CmServer
 
                 var items = itemIds != null && itemIds.Count > 0
                     ? itemIds.Select(id => Find("master", id)).Where(item => item != null).ToList()
-                    : Serialize(path, "master", "ITEM_AND_DESCENDANTS", null).Select(view => Find("master", view.Id.ToString())).ToList();
+                    : Find("master", path) is { } root ? SelfAndDescendants(root) : new List<MutableItemData>();
 
                 var copied = items.Count(item => CopyTo(item, targetDatabase, languages));
                 var job = new PublishJob { Id = Guid.NewGuid().ToString("N"), ProcessedCount = copied };
@@ -184,11 +181,7 @@ namespace CmServer
                         Record(database, item, HistoryActions.Update, null);
                         return CommandResult.Succeeded(name, $"Updated {item.Path}.");
                     case "move_to_recycle_bin":
-                        var removed = new List<MutableItemData> { item };
-                        for (var i = 0; i < removed.Count; i++)
-                        {
-                            removed.AddRange(removed[i].Children);
-                        }
+                        var removed = SelfAndDescendants(item);
 
                         var path = item.Path;
                         item.Parent?.RemoveChild(item);
@@ -218,6 +211,20 @@ namespace CmServer
             {
                 return CommandResult.Failed(name, ex.Message);
             }
+        }
+
+        /// <summary>
+        /// The item, then everything below it, breadth first.
+        /// </summary>
+        private static List<MutableItemData> SelfAndDescendants(MutableItemData item)
+        {
+            var results = new List<MutableItemData> { item };
+            for (var i = 0; i < results.Count; i++)
+            {
+                results.AddRange(results[i].Children);
+            }
+
+            return results;
         }
 
         private static void ApplyUpdate(MutableItemData item, string command, JToken data)
