@@ -78,12 +78,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Contains("Publish identifier was not found", (await Assert.ThrowsAsync<PublishFailedException>(() => restartedDuringPublish)).Message);
         }
 
-        [Fact]
-        public async Task Watch_PullsServerChangesUntilAWatchedFileIsEdited()
+        private static async Task<Task> StartWatch(StandIn server, SampleConfiguration sample, bool allowFilesystemChanges, CancellationTokenSource cancellation)
         {
-            Assert.Throws<ArgumentOutOfRangeException>(() => new SitecoreWatcher(999, null, null, null));
-            using var sample = new SampleConfiguration();
-            await using var server = await StandIn.Start();
             var modules = await sample.ReadModules();
             var root = (await sample.ReadRoot()).Serialization;
             await server.Sync(modules, root, SyncDirection.pull);
@@ -92,20 +88,38 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             var apiClient = server.Services.GetRequiredService<Func<ISitecoreApiClient>>()();
             apiClient.Endpoint = server.Endpoint;
             var loggerFactory = server.Services.GetRequiredService<ILoggerFactory>();
-            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var sitecoreWatcher = new SitecoreWatcher(1000, apiClient, loggerFactory.CreateLogger<SitecoreWatcher>(), cancellation);
             var watcher = new TreeSyncOperationWatcher("master", operation, sitecoreWatcher, loggerFactory, server.Services.GetRequiredService<ISerializationFormatter>());
-            var watching = watcher.StartWatching(false, cancellation);
+            var watching = watcher.StartWatching(allowFilesystemChanges, cancellation);
             await Task.Delay(500);
+            return watching;
+        }
 
-            server.Change("update_item", 4, "[{\"command\":\"update_field\",\"data\":{\"fieldId\":\"00000000-0000-0000-0001-000000000001\",\"value\":\"Watched title\",\"language\":\"en\",\"version\":\"1\"}}]");
-            server.Change("add_from_template", 77, "{\"id\":\"" + StandIn.Id(77) + "\",\"templateId\":\"20000000-0000-0000-0000-000000000003\",\"name\":\"Added\"}", parent: 3);
-            server.Change("rename", 6, "\"Gadget\"");
-            var home = Path.Combine(sample.Folder, "modules/serialization/home/Home");
-            for (var wait = 0; wait < 100 && !(File.Exists(Path.Combine(home, "Added.yml")) && File.Exists(Path.Combine(home, "Products/Gadget.yml")) && File.ReadAllText(Path.Combine(home, "About.yml")).Contains("Watched title")); wait++)
+        private static async Task WaitFor(Func<bool> condition)
+        {
+            for (var wait = 0; wait < 100 && !condition(); wait++)
             {
                 await Task.Delay(100);
             }
+        }
+
+        private static void ChangeTitle(StandIn server, string title) =>
+            server.Change("update_item", 4, "[{\"command\":\"update_field\",\"data\":{\"fieldId\":\"00000000-0000-0000-0001-000000000001\",\"value\":\"" + title + "\",\"language\":\"en\",\"version\":\"1\"}}]");
+
+        [Fact]
+        public async Task Watch_PullsServerChangesUntilAWatchedFileIsEdited()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => new SitecoreWatcher(999, null, null, null));
+            using var sample = new SampleConfiguration();
+            await using var server = await StandIn.Start();
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var watching = await StartWatch(server, sample, false, cancellation);
+
+            ChangeTitle(server, "Watched title");
+            server.Change("add_from_template", 77, "{\"id\":\"" + StandIn.Id(77) + "\",\"templateId\":\"20000000-0000-0000-0000-000000000003\",\"name\":\"Added\"}", parent: 3);
+            server.Change("rename", 6, "\"Gadget\"");
+            var home = Path.Combine(sample.Folder, "modules/serialization/home/Home");
+            await WaitFor(() => File.Exists(Path.Combine(home, "Added.yml")) && File.Exists(Path.Combine(home, "Products/Gadget.yml")) && File.ReadAllText(Path.Combine(home, "About.yml")).Contains("Watched title"));
 
             Assert.Contains("Watched title", File.ReadAllText(Path.Combine(home, "About.yml")));
             Assert.True(File.Exists(Path.Combine(home, "Added.yml")));
@@ -116,6 +130,28 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             await Task.Delay(2000);
             File.AppendAllText(Path.Combine(home, "About.yml"), "\n");
             Assert.Contains("About.yml", (await Assert.ThrowsAsync<FileChangedException>(() => watching)).Message);
+        }
+
+        [Fact]
+        public async Task Watch_WithLocalChangesAllowed_IgnoresALocalEditAndKeepsPulling()
+        {
+            using var sample = new SampleConfiguration();
+            await using var server = await StandIn.Start();
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var watching = await StartWatch(server, sample, true, cancellation);
+            var about = Path.Combine(sample.Folder, "modules/serialization/home/Home/About.yml");
+
+            ChangeTitle(server, "First title");
+            await WaitFor(() => File.ReadAllText(about).Contains("First title"));
+            File.AppendAllText(about, "\n");
+            await Task.Delay(500);
+            ChangeTitle(server, "Second title");
+            await WaitFor(() => File.ReadAllText(about).Contains("Second title"));
+
+            Assert.Contains("Second title", File.ReadAllText(about));
+            Assert.False(watching.IsCompleted);
+            cancellation.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watching);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
             foreach (var subtree in subtrees)
             {
                 // One recursive watcher per subtree's physical path. Events stay off until
-                // StartWatching or RestartWatching enables them.
+                // StartWatching enables them; RestartWatching does so only after StartWatching.
                 var watcher = new FileSystemWatcher(subtree.PhysicalPath, filter);
                 watcher.IncludeSubdirectories = true;
                 watcher.Changed += WatcherOnChanged;
@@ -39,6 +39,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
 
         public void RestartWatching()
         {
+            // A watcher that was never started (local changes allowed) stays off.
+            if (_cancellationTokenSource == null)
+                return;
+
             foreach (var watcher in _innerWatchers)
             {
                 watcher.EnableRaisingEvents = true;
