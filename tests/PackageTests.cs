@@ -31,9 +31,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
         /// <summary>
         /// Pulls the sample configuration from the stand-in and packs the files, with two roles.
         /// </summary>
-        private static async Task<string> CreatePackage(SampleConfiguration sample, StandIn server)
+        private static async Task<string> CreatePackage(SampleConfiguration sample, StandIn server, string[] include = null)
         {
-            var modules = await sample.ReadModules();
+            var modules = await sample.ReadModules(include);
             var root = (await sample.ReadRoot()).Serialization;
             await server.Sync(modules, root, SyncDirection.pull);
             var file = Path.Combine(sample.Folder, "out", "site.itempackage");
@@ -58,24 +58,32 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
 
             var file = await CreatePackage(sample, server);
 
-            using var zip = ZipFile.OpenRead(file);
-            Assert.Equal(new[]
+            using (var zip = ZipFile.OpenRead(file))
             {
-                ".pkgindex",
-                "Foundation.Settings/Foundation.Settings.module.json",
-                "Foundation.Settings/serialization/settings/Feature.yml",
-                "Foundation.Settings/serialization/settings/Feature/Colors.yml",
-                "Foundation.Settings/serialization/settings/Feature/Sizes.yml",
-                "Foundation.Settings/serialization/settings/colors/Red.yml",
-                "Project.Site/Project.Site.module.json",
-                "Project.Site/serialization/home/Home.yml",
-                "Project.Site/serialization/home/Home/About.yml",
-                "Project.Site/serialization/home/Home/Products.yml",
-                "Project.Site/serialization/home/Home/Products/Widget.yml",
-                "roles/sitecore/Site Admins.yml",
-                "roles/sitecore/Site Editors.yml",
-                "sitecore.json",
-            }, zip.Entries.Select(entry => entry.FullName.Replace('\\', '/')).OrderBy(name => name, StringComparer.Ordinal));
+                Assert.Equal(new[]
+                {
+                    ".pkgindex",
+                    "Foundation.Settings/Foundation.Settings.module.json",
+                    "Foundation.Settings/serialization/settings/Feature.yml",
+                    "Foundation.Settings/serialization/settings/Feature/Colors.yml",
+                    "Foundation.Settings/serialization/settings/Feature/Sizes.yml",
+                    "Foundation.Settings/serialization/settings/colors/Red.yml",
+                    "Project.Site/Project.Site.module.json",
+                    "Project.Site/serialization/home/Home.yml",
+                    "Project.Site/serialization/home/Home/About.yml",
+                    "Project.Site/serialization/home/Home/Products.yml",
+                    "Project.Site/serialization/home/Home/Products/Widget.yml",
+                    "roles/sitecore/Site Admins.yml",
+                    "roles/sitecore/Site Editors.yml",
+                    "sitecore.json",
+                }, zip.Entries.Select(entry => entry.FullName.Replace('\\', '/')).OrderBy(name => name, StringComparer.Ordinal));
+            }
+
+            // A smaller package created at the same path holds only its own entries.
+            await CreatePackage(sample, server, new[] { "Foundation.Settings" });
+            using var smaller = ZipFile.OpenRead(file);
+            Assert.Equal(9, smaller.Entries.Count);
+            Assert.DoesNotContain(smaller.Entries, entry => entry.FullName.StartsWith("Project.Site", StringComparison.Ordinal));
         }
 
         [Fact]

@@ -406,9 +406,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Package
             var fileAccess = _action == PackageMode.Create ? FileAccess.Write : FileAccess.Read;
             var zipArchiveMode = _action == PackageMode.Create ? ZipArchiveMode.Create : ZipArchiveMode.Read;
 
-            // OpenOrCreate with write access does not truncate, so an existing longer file could
-            // keep trailing bytes. FileShare.None locks the file for the lifetime of the archive.
-            return new ZipArchive(new FileStream(_packageFile.FullName, FileMode.OpenOrCreate, fileAccess, FileShare.None), zipArchiveMode);
+            // Create mode truncates an existing file, so it holds only the new package's entries.
+            // FileShare.None locks the file for the lifetime of the archive.
+            var fileMode = _action == PackageMode.Create ? FileMode.Create : FileMode.OpenOrCreate;
+            return new ZipArchive(new FileStream(_packageFile.FullName, fileMode, fileAccess, FileShare.None), zipArchiveMode);
         }
 
         /// <summary>
