@@ -63,6 +63,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal(7, await publisher.PublishContent(server.Endpoint, new[] { "en" }, "/sitecore/content/Home"));
             var published = server.Store.Serialize("/sitecore/content/Home", "web", "SINGLE_ITEM", null).Single();
             Assert.Equal(new[] { "en", "en" }, published.Versions.Select(version => version.Language));
+            server.Change("move_to_destination", 6, "\"" + StandIn.Id(4) + "\"");
+            await publisher.PublishContent(server.Endpoint, new[] { "en" }, "/sitecore/content/Home");
+            Assert.Equal(new[] { "/sitecore/content/Home/About/Widget", "/sitecore/content/Home/About/Widget/Spec" }, server.Store.Serialize("/sitecore/content/Home/About", "web", "ITEM_AND_DESCENDANTS", null).Skip(1).Select(item => item.Path.ToPathString()));
             Assert.Equal(14, await publisher.PublishContent(server.Endpoint, Array.Empty<string>(), "/sitecore/content/Home", new[] { "Internet", "Preview" }));
             Assert.Equal(3, server.Store.Serialize("/sitecore/content/Home", "preview", "SINGLE_ITEM", null).Single().Versions.Count());
 

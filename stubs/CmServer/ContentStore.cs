@@ -303,6 +303,11 @@ namespace CmServer
                 return true;
             }
 
+            if (copy.ParentId != source.ParentId && items.TryGetValue(source.ParentId, out var newParent))
+            {
+                newParent.AddChild(copy);
+            }
+
             copy.Name = fresh.Name;
             copy.TemplateId = fresh.TemplateId;
             copy.SharedFields.Clear();
