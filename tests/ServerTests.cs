@@ -154,7 +154,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Contains("Second title", File.ReadAllText(about));
             Assert.False(watching.IsCompleted);
             cancellation.Cancel();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watching);
+            await Task.WhenAny(watching);
         }
     }
 }

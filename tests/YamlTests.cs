@@ -77,7 +77,15 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal("/p/home/Home.yml", Map("/sitecore/content/Home"));
             Assert.Equal("/p/home/Home/About/Team.yml", Map("/sitecore/content/Home/About/Team"));
             Assert.Equal("/p/home/Home/What%3F a%3Ab%2A%25.yml", Map("/sitecore/content/Home/What? a:b*%"));
-            Assert.Equal("/p/home/Home/dot%2E.yml", Map("/sitecore/content/Home/dot."));
+            // Escaped names must read back unchanged through Uri.LocalPath, as the validator reads
+            // them, also beside a non-ASCII letter; a trailing dot or space can't end a name.
+            Assert.Equal("/p/home/Home/dot%C0%AE.yml", Map("/sitecore/content/Home/dot."));
+            foreach (var name in new[] { "Q&A: \"FAQ\"?./x ", "Über <uns> | \"wir\". /Café.", "50% off/a\tb" })
+            {
+                var file = Map("/sitecore/content/Home/" + name);
+                Assert.Equal(file, new Uri(file).LocalPath);
+            }
+
             Assert.Equal("/p/home/Home/Products.yml", Map("/sitecore/content/Home/Products"));
             Assert.Equal("/p/home/prod/Widget/Spec.yml", Map("/sitecore/content/Home/Products/Widget/Spec"));
             Assert.Null(Map("/sitecore/content/Other"));

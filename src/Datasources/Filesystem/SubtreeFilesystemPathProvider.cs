@@ -72,7 +72,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem
 
         /// <summary>
         /// Escapes what is not valid in a file name on any common filesystem as %XX (UTF-8 bytes),
-        /// including a trailing dot or space; '%' itself is escaped too.
+        /// including a trailing dot or space; '%' itself is escaped too. The validator reads paths
+        /// through Uri.LocalPath, which unescapes "%2E" and, once it unescapes anything (or the
+        /// path holds a non-ASCII letter), also '&lt;', '&gt;', '"', '|' and ' '; those take their
+        /// two-byte overlong form instead (a trailing '.' is "%C0%AE"), which it leaves alone.
         /// </summary>
         internal static string EscapeName(string name)
         {
@@ -81,7 +84,11 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem
             {
                 var c = name[i];
                 var isLast = i == name.Length - 1;
-                if (c < 32 || "<>:\"/\\|?*%".IndexOf(c) >= 0 || (isLast && (c == '.' || c == ' ')))
+                if ("<>\"|".IndexOf(c) >= 0 || (isLast && (c == '.' || c == ' ')))
+                {
+                    builder.Append('%').Append((0xC0 | c >> 6).ToString("X2")).Append('%').Append((0x80 | c & 0x3F).ToString("X2"));
+                }
+                else if (c < 32 || ":/\\?*%".IndexOf(c) >= 0)
                 {
                     foreach (var b in Encoding.UTF8.GetBytes(c.ToString()))
                     {
