@@ -71,7 +71,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem
         public override string ToString() => $"{_spec.Name} ({_spec.Path} in {_spec.PhysicalPath})";
 
         /// <summary>
-        /// Escapes what is not valid in a file name on any common filesystem as %XX (UTF-8 bytes),
+        /// Escapes what is not valid in a file name on any common filesystem (all ASCII) as %XX,
         /// including a trailing dot or space; '%' itself is escaped too. The validator reads paths
         /// through Uri.LocalPath, which unescapes "%2E" and, once it unescapes anything (or the
         /// path holds a non-ASCII letter), also '&lt;', '&gt;', '"', '|' and ' '; those take their
@@ -90,10 +90,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem
                 }
                 else if (c < 32 || ":/\\?*%".IndexOf(c) >= 0)
                 {
-                    foreach (var b in Encoding.UTF8.GetBytes(c.ToString()))
-                    {
-                        builder.Append('%').Append(b.ToString("X2"));
-                    }
+                    builder.Append('%').Append(((int)c).ToString("X2"));
                 }
                 else
                 {
