@@ -222,6 +222,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal(new[] { "1 removed", "2 changed", "3 added" }, changed.ChangedVersions
                 .OrderBy(version => version.VersionNumber)
                 .Select(version => $"{version.VersionNumber} {(version.LeftVersion == null ? "added" : version.RightVersion == null ? "removed" : "changed")}"));
+            var both = changed.ChangedVersions.Single(version => version.LeftVersion != null && version.RightVersion != null);
+            Assert.Equal(("v2 a", "v2 b"), (both.LeftVersion.Fields.Single().Value, both.RightVersion.Fields.Single().Value));
         }
     }
 }

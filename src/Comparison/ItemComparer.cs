@@ -170,7 +170,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Comparison
         var fieldDifferences = GetFieldDifferences(leftVersion.Fields, rightVersion.Fields);
         if (fieldDifferences.Any())
         {
-          changes.Add(new ItemVersionComparisonResult(rightVersion, leftVersion, fieldDifferences));
+          changes.Add(new ItemVersionComparisonResult(leftVersion, rightVersion, fieldDifferences));
         }
       }
 
