@@ -34,6 +34,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal("Foundation.Settings", (await sample.ReadModules(new[] { "tags:[found*]" })).Single().Namespace);
             Assert.Equal("Foundation.Settings", (await sample.ReadModules(exclude: new[] { "Project.Site" })).Single().Namespace);
             await Assert.ThrowsAsync<InvalidConfigurationException>(() => sample.ReadModules(new[] { "Nothing.Here" }));
+
+            // A wildcard reference that also matches the module itself names only the others.
+            File.WriteAllText(Path.Combine(sample.Folder, "modules", "Extra.module.json"), "{ \"namespace\": \"Foundation.Extra\", \"references\": [ \"Foundation.*\" ] }");
+            Assert.Equal(new[] { "Foundation.Settings" }, (await sample.ReadModules()).Single(module => module.Namespace == "Foundation.Extra").References);
         }
 
         [Fact]

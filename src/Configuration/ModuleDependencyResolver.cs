@@ -73,7 +73,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Configuration
           if (WildcardUtility.IsWildcardMatch(potentialDependency.Namespace, reference, false))
           {
             // Several wildcard references can match the same module, and it is listed only once.
-            if (!dependencyList.Contains(potentialDependency))
+            // A wildcard that also matches the module itself does not make it its own dependency.
+            if (potentialDependency != moduleConfiguration && !dependencyList.Contains(potentialDependency))
             {
               dependencyList.Add(potentialDependency);
             }
