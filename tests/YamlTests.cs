@@ -50,6 +50,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal(new[] { 3, 4 }, read.Versions.Select(v => v.VersionNumber));
             Assert.Equal(version.Fields.OrderBy(f => f.FieldId).Select(f => f.Value), read.Versions.First().Fields.Select(f => f.Value));
             Assert.Equal(ItemSignatureGenerator.CreateDataSignatureBase(item, false), ItemSignatureGenerator.CreateDataSignatureBase(read, false));
+
+            // A file's DB, read after Path, is written back where it is read again.
+            var text = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+            using var withDb = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text.Insert(text.IndexOf('\n', text.IndexOf("\nPath: ") + 1) + 1, "DB: master\n")));
+            using var rewritten = new MemoryStream();
+            await formatter.WriteSerializedItem(await formatter.ReadSerializedItem(withDb, "/x/Home.yml", 42), rewritten);
+            rewritten.Position = 0;
+            Assert.Equal("master", (await formatter.ReadSerializedItem(rewritten, "/x/Home.yml", 42)).Db);
         }
 
         [Theory]

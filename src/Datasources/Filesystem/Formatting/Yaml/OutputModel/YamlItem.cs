@@ -102,6 +102,12 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
 			await writer.WriteMapAsync("Template", this.TemplateId.ToString("D", CultureInfo.InvariantCulture)).ConfigureAwait(false);
 			await writer.WriteMapAsync("Path", this.Path.ToPathString()).ConfigureAwait(false);
 
+			// Right after Path, where ReadYamlAsync looks for it.
+			if (!string.IsNullOrEmpty(this.Db))
+			{
+				await writer.WriteMapAsync("DB", this.Db).ConfigureAwait(false);
+			}
+
 			// Omitted when empty. ToString() uses the "D" format, which ReadYamlAsync parses back
 			// with ParseExact.
 			if (this.BranchId != Guid.Empty)
@@ -133,11 +139,6 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Formatti
 				}
 
 				writer.DecreaseIndent();
-			}
-
-			if (!string.IsNullOrEmpty(this.Db))
-			{
-				await writer.WriteMapAsync("DB", this.Db).ConfigureAwait(false);
 			}
 		}
 
