@@ -41,6 +41,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             await WriteItem(Path.Combine(folder, "Home", "Lost", "Child.yml"), Guid.NewGuid(), Guid.NewGuid(), "/sitecore/content/Home/Lost/Child");
             await WriteItem(Path.Combine(folder, "Home", "Ignored.yml"), Guid.NewGuid(), home, "/sitecore/content/Home/Ignored");
             await WriteItem(Path.Combine(folder, "Home", "Wrong.yml"), Guid.NewGuid(), home, "/sitecore/content/Home/Contact");
+            await WriteItem(Path.Combine(folder, "Home", "team.yml"), Guid.NewGuid(), home, "/sitecore/content/Home/Team");
             File.WriteAllText(Path.Combine(folder, "Home", "Broken.yml"), "---\nID: not-an-id\n");
             File.WriteAllText(Path.Combine(folder, "Home", "readme.txt"), "notes");
             Directory.CreateDirectory(Path.Combine(folder, "Home", "Empty"));
@@ -62,7 +63,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
 
             Assert.True(await executor.ExecuteTreeSyncOperationValidation(operation, false, false));
             Assert.DoesNotContain(logger.Entries, entry => entry.Level >= LogLevel.Warning);
-            Assert.Equal(new[] { "Home.yml", "Home/About.yml", "Home/Contact.yml", "Home/Products.yml", "Home/What%3F.yml" },
+            Assert.Equal(new[] { "Home.yml", "Home/About.yml", "Home/Contact.yml", "Home/Products.yml", "Home/Team.yml", "Home/What%3F.yml" },
                 Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(folder, file).Replace('\\', '/')).Where(file => !file.StartsWith('.')).OrderBy(file => file, StringComparer.Ordinal));
         }
     }

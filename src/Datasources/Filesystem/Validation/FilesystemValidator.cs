@@ -119,7 +119,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
         // Going through Uri.LocalPath normalises the provider's result into a local path that can
         // be compared with the recorded one.
         string localPath = new Uri(filesystemPathProvider.GetPhysicalPathForItemPath(filesystemItemMetadata.Path, Path.GetExtension(filesystemItemMetadata.PhysicalPath))).LocalPath;
-        if (!localPath.Equals(filesystemItemMetadata.PhysicalPath, StringComparison.OrdinalIgnoreCase))
+        if (!localPath.Equals(filesystemItemMetadata.PhysicalPath, StringComparison.Ordinal))
         {
           this.LogInvalidPhysicalPath(subtree, filesystemItemMetadata, localPath, fix);
           if (fix)
@@ -128,9 +128,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
             if (!Directory.Exists(directoryName))
               Directory.CreateDirectory(directoryName);
             string path1 = filesystemItemMetadata.PhysicalPath;
-            // The paths differ only in letter case here, because equal-ignoring-case paths never
-            // reach this block. The file is moved to a temporary name first, so the final move
-            // makes the new casing stick on case-insensitive filesystems.
+            // When the paths differ only in letter case, the file is moved to a temporary name
+            // first, so the final move makes the new casing stick on case-insensitive filesystems.
             if (filesystemItemMetadata.PhysicalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
             {
               string path2 = Path.Combine(Path.GetDirectoryName(path1), Guid.NewGuid().ToString() + ".temp");
