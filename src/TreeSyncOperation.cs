@@ -79,13 +79,13 @@ namespace Sitecore.ZalneVio.Serialization.Client
 
         public async Task<int> Initialize(CancellationToken cancellationToken = default(CancellationToken))
         {
-            // Both stores start in parallel; the result is the sum of their two counts. If either
-            // fails, the awaited task throws.
+            // Both stores start in parallel; the result is the sum of their two counts (a missing
+            // destination counts 0). If either fails, the awaited task throws.
             return (await Task.WhenAll(
                 new List<Task<int>>
                 {
                     Task.Run(() => SourceDataStore.Initialize(cancellationToken), cancellationToken),
-                    Task.Run(() => DestinationDataStore.Initialize(cancellationToken), cancellationToken),
+                    Task.Run(() => DestinationDataStore?.Initialize(cancellationToken) ?? Task.FromResult(0), cancellationToken),
                 })).Sum();
         }
 

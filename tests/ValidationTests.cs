@@ -65,6 +65,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.DoesNotContain(logger.Entries, entry => entry.Level >= LogLevel.Warning);
             Assert.Equal(new[] { "Home.yml", "Home/About.yml", "Home/Contact.yml", "Home/Products.yml", "Home/Team.yml", "Home/What%3F.yml" },
                 Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(folder, file).Replace('\\', '/')).Where(file => !file.StartsWith('.')).OrderBy(file => file, StringComparer.Ordinal));
+
+            // An operation with files only (no destination) initializes, so its index can be trusted.
+            await operation.Initialize();
+            Assert.True(await executor.ExecuteTreeSyncOperationValidation(operation, false, true));
         }
     }
 }
