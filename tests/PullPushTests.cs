@@ -145,6 +145,12 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.Equal("About: us\nand you", team.Versions.Single().Fields.Single(field => field.NameHint == "Title").Value);
             Assert.Equal("rev-4", team.Versions.Single().Fields.Single(field => field.NameHint == "__Revision").Value);
             Assert.Equal(0, await server.Sync(modules, root, SyncDirection.push));
+
+            // An item that now lies outside every synced subtree on the server is not moved into one.
+            server.Change("move_to_destination", 15, "\"" + StandIn.Id(11) + "\"");
+            Assert.Equal(0, await server.Sync(modules, root, SyncDirection.push));
+            Assert.Single(server.Store.Serialize("/sitecore/system/Settings/Sizes", "master", "SINGLE_ITEM", null));
+            Assert.Contains(server.Log.Entries, entry => entry.Message.Contains("was not a path included in any serialized subtree"));
         }
 
         [Fact]

@@ -46,7 +46,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Postprocessing
                         continue;
                     }
 
-                    // This only warns, and the move command stays in the list.
+                    // The move is dropped with a warning: an item is not taken from a path outside
+                    // every synced subtree.
+                    subtreeResult.Commands.Remove(command);
                     _logger.LogWarning($"Detected that item {command.DestinationItem.Value.GetDisplayIdentifier()} in destination should be moved to {command.SourceItem.Value.Path}, but {command.DestinationItem.Value.Path} was not a path included in any serialized subtree being synced. Include {command.DestinationItem.Value.Path} in Module.json configurations until Item move is complete to avoid this warning.");
                 }
             }
