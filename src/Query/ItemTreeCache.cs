@@ -50,12 +50,13 @@ namespace Sitecore.ZalneVio.Serialization.Client.Query
       _metadataByIdCache.TryRemove(item.Id, out _);
       _metadataByPathCache.TryRemove(item.Path.ToPathString(), out _);
 
-      // The child lists are plain lists inside a concurrent dictionary, so adding to or removing
-      // from them is not itself thread-safe.
+      // The child lists are plain lists inside a concurrent dictionary, so each change to one
+      // holds that list's lock.
       if (!_metadataChildrenCache.TryGetValue(item.ParentId, out var existingChildren))
         return true;
 
-      existingChildren.Remove(item);
+      lock (existingChildren)
+        existingChildren.Remove(item);
 
       return true;
     }
@@ -139,7 +140,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Query
       // handed out by TryGetChildren change as well.
       _metadataChildrenCache.AddOrUpdate(value.ParentId, new List<T> { value }, delegate(Guid guid, IList<T> existingChildren)
       {
-        existingChildren.Add(value);
+        lock (existingChildren)
+          existingChildren.Add(value);
         return existingChildren;
       });
     }
