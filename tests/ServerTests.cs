@@ -129,6 +129,12 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             Assert.False(File.Exists(Path.Combine(home, "Products/Widget.yml")));
             Assert.False(watching.IsCompleted);
 
+            // Moved out of the Products rule's reach, Gadget's child Spec is now included and comes too.
+            server.Change("move_to_destination", 6, "\"" + StandIn.Id(4) + "\"");
+            await WaitFor(() => File.Exists(Path.Combine(home, "About/Gadget/Spec.yml")));
+            Assert.True(File.Exists(Path.Combine(home, "About/Gadget/Spec.yml")));
+            Assert.False(File.Exists(Path.Combine(home, "Products/Gadget.yml")));
+
             // The watcher pauses file watching while it writes pulled items; a poll later it is idle.
             await Task.Delay(2000);
             File.AppendAllText(Path.Combine(home, "About.yml"), "\n");
@@ -147,11 +153,19 @@ namespace Sitecore.ZalneVio.Serialization.Client.Tests
             ChangeTitle(server, "First title");
             await WaitFor(() => File.ReadAllText(about).Contains("First title"));
             File.AppendAllText(about, "\n");
+            var red = Path.Combine(sample.Folder, "serialization/Foundation.Settings/settings/colors/Red.yml");
+            File.WriteAllText(red, File.ReadAllText(red).Replace("#ff0000", "#ee0000"));
+            File.SetLastWriteTimeUtc(red, DateTime.UtcNow.AddMinutes(1));
             await Task.Delay(500);
             ChangeTitle(server, "Second title");
             await WaitFor(() => File.ReadAllText(about).Contains("Second title"));
+            // A new item is pulled on its own: the local edit in the other subtree stays.
+            server.Change("add_from_template", 77, "{\"id\":\"" + StandIn.Id(77) + "\",\"templateId\":\"20000000-0000-0000-0000-000000000003\",\"name\":\"Added\"}", parent: 3);
+            await WaitFor(() => File.Exists(Path.Combine(Path.GetDirectoryName(about), "Added.yml")));
 
             Assert.Contains("Second title", File.ReadAllText(about));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(about), "Added.yml")));
+            Assert.Contains("#ee0000", File.ReadAllText(red));
             Assert.False(watching.IsCompleted);
             cancellation.Cancel();
             await Task.WhenAny(watching);

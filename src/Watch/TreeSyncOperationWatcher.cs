@@ -180,9 +180,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
         }
 
         /// <summary>
-        /// A rename forces a full pull. Added paths are also looked up in the destination store,
-        /// and any that is not found there (a null node) is treated as a move and forces a full
-        /// pull too.
+        /// A rename or a move forces a full pull. Added items are also looked up by id in the destination
+        /// store, and any that is already there is treated as a move and forces a full pull too; a
+        /// new item is refreshed on its own.
         /// </summary>
         private async Task<bool> DetectMovesOrRenames(IEnumerable<HistoryEntry> changes, CancellationToken cancellationToken)
         {
@@ -191,22 +191,22 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
 
             foreach (var eachChange in changes)
             {
-                if (eachChange.ChangeType == HistoryActions.Rename)
+                if (eachChange.ChangeType == HistoryActions.Rename || eachChange.ChangeType == HistoryActions.Move)
                 {
                     needsFullPull = true;
-                    // Once a rename is seen, no further entries need checking.
+                    // Once a rename or move is seen, no further entries need checking.
                     break;
                 }
 
                 if (eachChange.ChangeType == HistoryActions.Add)
-                    query.Add(new ItemSpec(eachChange.Path));
+                    query.Add(new ItemSpec(eachChange.Id));
             }
 
             if (!needsFullPull && query.Count > 0)
             {
                 var queryResults = await _operation.DestinationDataStore.GetTreeNodes(query, cancellationToken).ConfigureAwait(false);
 
-                if (queryResults.Any(item => item == null))
+                if (queryResults.Any(item => item != null))
                     needsFullPull = true;
             }
 
