@@ -178,11 +178,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
 
         /// <summary>
         /// Used while indexing. The signature is built from the data just read, so it matches file
-        /// content; debug mode keeps the readable base string rather than its hashed form.
+        /// content; debug mode keeps the readable base string rather than its hashed form. A file
+        /// removed before it was read gives null.
         /// </summary>
         private async Task<IFilesystemItemData> ReadItemDataWithSignature(FileInfo physicalPath, CancellationToken cancellationToken)
         {
             var data = await this.ReadItemData(physicalPath, cancellationToken).ConfigureAwait(false);
+            if (data == null)
+                return null;
             var debugSig = ItemSignatureGenerator.CreateDataSignatureBase(data!, false);
             data!.DataSignature = this._useDebugSignatures ? debugSig : ItemSignatureGenerator.CreateSignature(debugSig);
             return data;

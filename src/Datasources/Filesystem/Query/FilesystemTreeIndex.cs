@@ -166,7 +166,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
 
                             // Wrapping copies only the metadata fields, so the full item data read
                             // here is not kept in the result list.
-                            return new WrappedMetadata(await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false));
+                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false) is { } read ? new WrappedMetadata(read) : null;
                         }
 
                         // Ticks are 100 ns each, so the 2-second tolerance is 20,000,000 ticks.
@@ -183,7 +183,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
                                 this._logger.LogTrace(SerializationEventIds.FilesystemTreeTrace, $"FSIndex: {file.FullName} has been modified since being last indexed, so it will be updated. File: {file.LastWriteTimeUtc.Ticks}, Index: {metadata.LastModified}, difference: {timeDifference}, tolerable difference: {tolerableLastModifiedTimeDifference} ");
                             }
 
-                            return new WrappedMetadata(await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false));
+                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false) is { } read ? new WrappedMetadata(read) : null;
                         }
 
                         return metadata;
@@ -207,7 +207,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
                     onIgnoredFile(file);
                 }
 
-                // Ignored files and recorded read errors become null and are filtered out below.
+                // Ignored files, files removed before they were read and recorded read errors become
+                // null and are filtered out below.
                 return null;
             })).ConfigureAwait(false)).Where(item => item != null).ToList();
 
