@@ -161,8 +161,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Package
                         // provider gets every module's includes for that database.
                         if (!_filesystemPathProviders.ContainsKey(include.Database))
                         {
-                            // This assumes every module has non-null Items; a module with null
-                            // Items here throws.
+                            // Validate above gave any module with null Items an empty set, so
+                            // every module has Items here.
                             IEnumerable<FilesystemTreeSpec> databaseSpecificIncludes = moduleConfigurations
                                 .SelectMany(v => v.Items.Includes)
                                 .Where(i => i.Database.Equals(include.Database, StringComparison.Ordinal));
@@ -450,13 +450,13 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Package
         }
 
         /// <summary>
-        /// Serializes access to the archive. The WaitAsync result is not checked, so after a
-        /// timeout the code runs without holding the lock, and Release can then push the count
-        /// above its maximum.
+        /// Serializes access to the archive. A wait that times out throws, so the code never runs
+        /// without holding the lock.
         /// </summary>
         private async Task<T> CriticalSection<T>(Func<Task<T>> criticalSectionCode, CancellationToken cancellationToken)
         {
-            await _readerLock.WaitAsync(_readerLockTimeout, cancellationToken).ConfigureAwait(false);
+            if (!await _readerLock.WaitAsync(_readerLockTimeout, cancellationToken).ConfigureAwait(false))
+                throw new TimeoutException($"The package {_packageFile.FullName} stayed locked by another read for {_readerLockTimeout} ms.");
             try
             {
                 return await criticalSectionCode.Invoke().ConfigureAwait(false);
