@@ -205,13 +205,11 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc
         }
 
         /// <summary>
-        /// Sets Formatting on the shared static settings before each call, so the result depends on
-        /// that order. Concurrent calls share the same object.
+        /// The formatting is given to this call alone; the shared settings are not changed.
         /// </summary>
         private static string SerializeJsonInternal(object obj, Formatting formatting)
         {
-            _serializerSettings.Formatting = formatting;
-            return JsonConvert.SerializeObject(obj, _serializerSettings);
+            return JsonConvert.SerializeObject(obj, formatting, _serializerSettings);
         }
     }
 }
