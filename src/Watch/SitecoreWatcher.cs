@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -39,7 +40,8 @@ query Entries($timestamp: String!) {
 }";
 
         private readonly SemaphoreSlim _startLock = new SemaphoreSlim(1, 1);
-        private readonly List<Func<IReadOnlyList<HistoryEntry>, CancellationToken, Task>> _handlers = new List<Func<IReadOnlyList<HistoryEntry>, CancellationToken, Task>>();
+        // A concurrent queue, so a handler registered while the loop hands out a batch is safe.
+        private readonly ConcurrentQueue<Func<IReadOnlyList<HistoryEntry>, CancellationToken, Task>> _handlers = new ConcurrentQueue<Func<IReadOnlyList<HistoryEntry>, CancellationToken, Task>>();
 
         private readonly ISitecoreApiClient _apiClient;
         private readonly ILogger _logger;
@@ -80,7 +82,7 @@ query Entries($timestamp: String!) {
                 }
             }
 
-            _handlers.Add(handleChangeFunc);
+            _handlers.Enqueue(handleChangeFunc);
 
             // Every caller awaits the same loop, so this returns only when polling ends through
             // cancellation or a failed query or handler.
@@ -89,9 +91,14 @@ query Entries($timestamp: String!) {
 
         public void Dispose()
         {
+            // Polling is cancelled before its token source is disposed, and the loop's task is
+            // disposed only once it has finished.
+            if (_cancellationTokenSource?.IsCancellationRequested == false)
+                _cancellationTokenSource.Cancel();
             _cancellationTokenSource?.Dispose();
             _startLock?.Dispose();
-            _watcher?.Dispose();
+            if (_watcher?.IsCompleted == true)
+                _watcher.Dispose();
         }
 
         private async Task StartWatching()
