@@ -180,9 +180,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Watch
         }
 
         /// <summary>
-        /// A rename or a move forces a full pull. Added items are also looked up by id in the destination
-        /// store, and any that is already there is treated as a move and forces a full pull too; a
-        /// new item is refreshed on its own.
+        /// A rename or a move forces a full pull. Added items are also looked up by id in the
+        /// destination store, and any that is already there is treated as a move and forces a full
+        /// pull too; a new item is refreshed on its own.
         /// </summary>
         private async Task<bool> DetectMovesOrRenames(IEnumerable<HistoryEntry> changes, CancellationToken cancellationToken)
         {
