@@ -32,13 +32,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
 
         /// <summary>
         /// The wrapper converts the item-data reader into the metadata-typed delegate this class
-        /// stores.
+        /// stores. Wrapping copies only the metadata fields, so the full item data read is not kept
+        /// in the result list; a file removed before it was read gives null.
         /// </summary>
         public FilesystemTreeIndex(Func<FileInfo, CancellationToken, Task<IFilesystemItemData>> readItemDataFunc, ILogger logger)
         {
             this._logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
-            this._readItemDataFunc = async (fileInfo, cancellationToken) => await readItemDataFunc.Invoke(fileInfo, cancellationToken);
+            this._readItemDataFunc = async (fileInfo, cancellationToken) => await readItemDataFunc.Invoke(fileInfo, cancellationToken) is { } read ? new WrappedMetadata(read) : null;
         }
 
         public async Task<IReadOnlyList<IFilesystemItemMetadata>> GetMetadatasAndUpdateIndexFile(DirectoryInfo physicalRootDirectory, string indexedFileExtension, CancellationToken cancellationToken)
@@ -164,9 +165,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
                                 this._logger.LogTrace(SerializationEventIds.FilesystemTreeTrace, $"FSIndex: {file.FullName} was not present in the index, so it will be added.");
                             }
 
-                            // Wrapping copies only the metadata fields, so the full item data read
-                            // here is not kept in the result list.
-                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false) is { } read ? new WrappedMetadata(read) : null;
+                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false);
                         }
 
                         // Ticks are 100 ns each, so the 2-second tolerance is 20,000,000 ticks.
@@ -183,7 +182,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
                                 this._logger.LogTrace(SerializationEventIds.FilesystemTreeTrace, $"FSIndex: {file.FullName} has been modified since being last indexed, so it will be updated. File: {file.LastWriteTimeUtc.Ticks}, Index: {metadata.LastModified}, difference: {timeDifference}, tolerable difference: {tolerableLastModifiedTimeDifference} ");
                             }
 
-                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false) is { } read ? new WrappedMetadata(read) : null;
+                            return await this._readItemDataFunc.Invoke(file, cancellationToken).ConfigureAwait(false);
                         }
 
                         return metadata;
