@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks.Dataflow;
 using System.Threading.Tasks;
@@ -31,79 +30,78 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       ISerializationFormatter serializationFormatter,
       ILogger<FilesystemCommandExecutor> logger) : base(logger)
     {
-      this._logger = logger.ThrowIfNull<ILogger<FilesystemCommandExecutor>>(nameof (logger));
-      this._filesystemPathProvider = filesystemPathProvider.ThrowIfNull<IFilesystemPathProvider>(nameof (filesystemPathProvider));
-      this._serializationFormatter = serializationFormatter.ThrowIfNull<ISerializationFormatter>(nameof (serializationFormatter));
+      this._logger = logger.ThrowIfNull(nameof(logger));
+      this._filesystemPathProvider = filesystemPathProvider.ThrowIfNull(nameof(filesystemPathProvider));
+      this._serializationFormatter = serializationFormatter.ThrowIfNull(nameof(serializationFormatter));
     }
 
     public override async Task ExecuteCommands(
       ISourceBlock<IItemCommand> commands,
       IReadOnlyList<IExecutionPreprocessor> preprocessorPipeline,
-      CancellationToken cancellationToken = default (CancellationToken))
+      CancellationToken cancellationToken = default)
     {
-      commands.ThrowIfNull<ISourceBlock<IItemCommand>>(nameof (commands));
-      preprocessorPipeline.ThrowIfNull<IReadOnlyList<IExecutionPreprocessor>>(nameof (preprocessorPipeline));
+      commands.ThrowIfNull(nameof(commands));
+      preprocessorPipeline.ThrowIfNull(nameof(preprocessorPipeline));
       // Commands are handed over in batches of 26, and the commands inside one batch run strictly
       // one after another.
-      await this.ExecuteCommandsInSerialBatches(commands, 26, 4, preprocessorPipeline, new Func<IReadOnlyList<IItemCommand>, Task>(async commandBatch =>
+      await this.ExecuteCommandsInSerialBatches(commands, 26, 4, preprocessorPipeline, async commandBatch =>
       {
-        foreach (IItemCommand command in (IEnumerable<IItemCommand>) commandBatch)
+        foreach (IItemCommand command in commandBatch)
           await this.ExecuteCommand(command, cancellationToken).ConfigureAwait(false);
-      }), cancellationToken).ConfigureAwait(false);
+      }, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task ExecuteCommand(IItemCommand command, CancellationToken cancellationToken)
     {
-      FilesystemCommandExecutor commandExecutor = this;
-      if (command is CreateCommand command1)
+      if (command is CreateCommand createCommand)
       {
-        if (command1.SourceItemData == null)
+        if (createCommand.SourceItemData == null)
           throw new InvalidOperationException("Received CreateCommand to execute without SourceItemData");
         // The data signature comes from the command's source item so that the file written to disk
         // carries it.
-        command1.SourceItemData.DataSignature = command.SourceItem.Value.DataSignature;
-        using (commandExecutor._logger.BeginWriteItem(true, command1.SourceItemData))
+        createCommand.SourceItemData.DataSignature = command.SourceItem.Value.DataSignature;
+        using (this._logger.BeginWriteItem(true, createCommand.SourceItemData))
         {
-          string str = await commandExecutor.WriteSerializedItem(command1.SourceItemData, cancellationToken).ConfigureAwait(false);
-          commandExecutor._logger.CreateItem(command1.SourceItemData, str);
+          string physicalPath = await this.WriteSerializedItem(createCommand.SourceItemData, cancellationToken).ConfigureAwait(false);
+          this._logger.CreateItem(createCommand.SourceItemData, physicalPath);
         }
         // The item data is cleared once it has been written, so a large batch does not keep every
         // written item in memory.
-        command1.SourceItemData = (IItemData) null;
+        createCommand.SourceItemData = null;
       }
-      else if (command is UpdateCommand command2)
+      else if (command is UpdateCommand updateCommand)
       {
-        command2.SourceItemData.DataSignature = command.SourceItem.Value.DataSignature;
-        using (commandExecutor._logger.BeginWriteItem(false, command2.SourceItemData))
+        updateCommand.SourceItemData.DataSignature = command.SourceItem.Value.DataSignature;
+        using (this._logger.BeginWriteItem(false, updateCommand.SourceItemData))
         {
-          string str = await commandExecutor.WriteSerializedItem(command2.SourceItemData, cancellationToken).ConfigureAwait(false);
-          commandExecutor._logger.UpdateItem(command2.SourceItemData, str);
+          string physicalPath = await this.WriteSerializedItem(updateCommand.SourceItemData, cancellationToken).ConfigureAwait(false);
+          this._logger.UpdateItem(updateCommand.SourceItemData, physicalPath);
         }
-        command2.SourceItemData = (IItemData) null;
+        updateCommand.SourceItemData = null;
       }
       else
       {
-        if (command is RecycleCommand command3)
+        if (command is RecycleCommand recycleCommand)
         {
-          commandExecutor.RemoveSerializedItem(command3.SourceItem.Value);
+          this.RemoveSerializedItem(recycleCommand.SourceItem.Value);
           return;
         }
-        if (command is RenameCommand command4)
+        if (command is RenameCommand renameCommand)
         {
           // A rename acts only when the file at the destination path still exists; if it is gone,
           // the rename is skipped without an error.
-          string physicalPathForItemPath = commandExecutor._filesystemPathProvider.GetPhysicalPathForItemPath(command4.DestinationItem.Value.Path, commandExecutor._serializationFormatter.Extension);
+          string physicalPathForItemPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(renameCommand.DestinationItem.Value.Path, this._serializationFormatter.Extension);
           if (!File.Exists(physicalPathForItemPath))
             return;
           // Renames pass true for allowOverwrite. A rename that only changes letter case can
           // resolve to the same file, which the overwrite check would otherwise reject.
-          await commandExecutor.MoveSerializedItem(command4.DestinationItem.Value.Path, command4.SourceItem.Value.Path, command4.SourceItem.Value.ParentId, true, cancellationToken).ConfigureAwait(false);
+          await this.MoveSerializedItem(renameCommand.DestinationItem.Value.Path, renameCommand.SourceItem.Value.Path, renameCommand.SourceItem.Value.ParentId, true, cancellationToken).ConfigureAwait(false);
         }
         else
         {
-          if (!(command is MoveCommand command5))
+          if (!(command is MoveCommand moveCommand))
             throw new InvalidOperationException("FilesystemCommandExecutor does not know how to process received command type " + command.GetType().FullName + ".");
-          await commandExecutor.MoveSerializedItem(command5.DestinationItem.Value.Path, command5.SourceItem.Value.Path, command5.SourceItem.Value.ParentId, false, cancellationToken).ConfigureAwait(false);
+          await this.MoveSerializedItem(moveCommand.DestinationItem.Value.Path, moveCommand.SourceItem.Value.Path, moveCommand.SourceItem.Value.ParentId, false, cancellationToken).ConfigureAwait(false);
         }
       }
     }
@@ -118,7 +116,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
     {
       string physicalPathForItemPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(data.Path, this._serializationFormatter.Extension);
       if (physicalPathForItemPath == null)
-        throw new FileNotFoundException(string.Format("Attempted to write to ignored or otherwise unresolvable item path {0}. May indicate not applying ignored paths to Sitecore data?", (object) data.Path));
+        throw new FileNotFoundException(string.Format("Attempted to write to ignored or otherwise unresolvable item path {0}. May indicate not applying ignored paths to Sitecore data?", data.Path));
       try
       {
         string directoryName = Path.GetDirectoryName(physicalPathForItemPath);
@@ -126,23 +124,16 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
           Directory.CreateDirectory(directoryName);
         // FileMode.Create truncates any existing file, and FileShare.None blocks other readers
         // while the write is in progress.
-        FileStream fileStream = File.Open(physicalPathForItemPath, FileMode.Create, FileAccess.Write, FileShare.None);
-        try
+        using (FileStream fileStream = File.Open(physicalPathForItemPath, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-          await this._serializationFormatter.WriteSerializedItem(data, (Stream) fileStream, cancellationToken).ConfigureAwait(false);
+          await this._serializationFormatter.WriteSerializedItem(data, fileStream, cancellationToken).ConfigureAwait(false);
           await fileStream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
-        finally
-        {
-          if (fileStream != null)
-            ((IDisposable) fileStream).Dispose();
-        }
-        fileStream = (FileStream) null;
         return physicalPathForItemPath;
       }
       catch (PathTooLongException ex)
       {
-        throw new InvalidOperationException("Item path " + data.Path.ToPathString() + " resulted in a physical path that was too long for the filesystem to handle. You may need to lower the `maxRelativePathLength` setting in your subtree config.json. Physical path attempted was " + physicalPathForItemPath + ".", (Exception) ex);
+        throw new InvalidOperationException("Item path " + data.Path.ToPathString() + " resulted in a physical path that was too long for the filesystem to handle. You may need to lower the `maxRelativePathLength` setting in your subtree config.json. Physical path attempted was " + physicalPathForItemPath + ".", ex);
       }
       catch (Exception ex)
       {
@@ -164,18 +155,18 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       {
         if (metadata.Path == null || metadata.Path.Count == 0)
           throw new InvalidOperationException("Metadata to remove had an empty path value. Not deleting directory.");
-        string physicalPathForItemPath1 = this._filesystemPathProvider.GetPhysicalPathForItemPath(metadata.Path, this._serializationFormatter.Extension);
-        if (File.Exists(physicalPathForItemPath1))
+        string physicalPathForItemPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(metadata.Path, this._serializationFormatter.Extension);
+        if (File.Exists(physicalPathForItemPath))
         {
-          File.Delete(physicalPathForItemPath1);
-          this._logger.RecycleItem(metadata, physicalPathForItemPath1);
+          File.Delete(physicalPathForItemPath);
+          this._logger.RecycleItem(metadata, physicalPathForItemPath);
         }
-        foreach (string relativePathsForItemPath in (IEnumerable<string>) this._filesystemPathProvider.GetChildrenPathsForItemPath(metadata.Path))
+        foreach (string childrenPath in this._filesystemPathProvider.GetChildrenPathsForItemPath(metadata.Path))
         {
-          if (Directory.Exists(relativePathsForItemPath))
+          if (Directory.Exists(childrenPath))
           {
-            Directory.Delete(relativePathsForItemPath, true);
-            this._logger.RecycleItem(metadata, relativePathsForItemPath);
+            Directory.Delete(childrenPath, true);
+            this._logger.RecycleItem(metadata, childrenPath);
           }
         }
       }
@@ -193,40 +184,35 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       bool allowOverwrite,
       CancellationToken cancellationToken)
     {
-      FilesystemCommandExecutor commandExecutor = this;
-      using (commandExecutor._logger.BeginMoveItem(originalPath, newPath))
+      using (this._logger.BeginMoveItem(originalPath, newPath))
       {
-        string physicalPathForItemPath = commandExecutor._filesystemPathProvider.GetPhysicalPathForItemPath(newPath, commandExecutor._serializationFormatter.Extension);
+        string physicalPathForItemPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(newPath, this._serializationFormatter.Extension);
         if (!allowOverwrite && File.Exists(physicalPathForItemPath))
-          throw new InvalidOperationException(string.Format("Final path {0} of move/rename from {1} to {2} already existed. Won't overwrite an existing file.", (object) physicalPathForItemPath, (object) originalPath, (object) newPath));
-        string originalPhysicalPath = commandExecutor._filesystemPathProvider.GetPhysicalPathForItemPath(originalPath, commandExecutor._serializationFormatter.Extension);
+          throw new InvalidOperationException(string.Format("Final path {0} of move/rename from {1} to {2} already existed. Won't overwrite an existing file.", physicalPathForItemPath, originalPath, newPath));
+        string originalPhysicalPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(originalPath, this._serializationFormatter.Extension);
         if (!File.Exists(originalPhysicalPath))
-          throw new InvalidOperationException(string.Format("Existing item path {0} of move/rename from {1} to {2} didn't exist!", (object) originalPhysicalPath, (object) originalPath, (object) newPath));
-        IReadOnlyList<IFilesystemItemData> itemsToMove = await commandExecutor.GetSelfAndDescendantSerializedItems(originalPath, cancellationToken).ConfigureAwait(false);
+          throw new InvalidOperationException(string.Format("Existing item path {0} of move/rename from {1} to {2} didn't exist!", originalPhysicalPath, originalPath, newPath));
+        IReadOnlyList<IFilesystemItemData> itemsToMove = await this.GetSelfAndDescendantSerializedItems(originalPath, cancellationToken).ConfigureAwait(false);
         // The rebased items are written in parallel. Each write goes to its own path, so the
         // writes do not share a file.
-        string[] strArray = await Task.WhenAll<string>(FilesystemCommandExecutor.RebaseItems(itemsToMove, originalPath, newPath, newParentId).AsParallel<IItemData>().Select<IItemData, Task<string>>(async movedItem =>
+        string[] writtenFilePaths = await Task.WhenAll(RebaseItems(itemsToMove, originalPath, newPath, newParentId).AsParallel().Select(async movedItem =>
         {
-          string filePath = await commandExecutor.WriteSerializedItem(movedItem, cancellationToken).ConfigureAwait(false);
-          commandExecutor._logger.WriteMovedItem(movedItem, filePath);
+          string filePath = await this.WriteSerializedItem(movedItem, cancellationToken).ConfigureAwait(false);
+          this._logger.WriteMovedItem(movedItem, filePath);
           return filePath;
         })).ConfigureAwait(false);
-        using (IEnumerator<string> enumerator = itemsToMove.Select<IFilesystemItemData, string>((Func<IFilesystemItemData, string>) (item => item.PhysicalPath)).GetEnumerator())
+        foreach (string pathToRemove in itemsToMove.Select(item => item.PhysicalPath))
         {
-          while (enumerator.MoveNext())
+          // An old file is kept when the same path was just rewritten, compared without regard
+          // to case. Otherwise, on a case-insensitive filesystem, a case-only rename would
+          // delete the file it had just written.
+          if (!writtenFilePaths.Any(writtenFilePath => pathToRemove.Equals(writtenFilePath, StringComparison.OrdinalIgnoreCase)) && File.Exists(pathToRemove))
           {
-            string pathToRemove = enumerator.Current;
-            // An old file is kept when the same path was just rewritten, compared without regard
-            // to case. Otherwise, on a case-insensitive filesystem, a case-only rename would
-            // delete the file it had just written.
-            if (!((IEnumerable<string>) strArray).Any<string>((Func<string, bool>) (writtenFilePath => pathToRemove.Equals(writtenFilePath, StringComparison.OrdinalIgnoreCase))) && File.Exists(pathToRemove))
-            {
-              File.Delete(pathToRemove);
-              commandExecutor._logger.RecycleMovedItem(pathToRemove);
-            }
+            File.Delete(pathToRemove);
+            this._logger.RecycleMovedItem(pathToRemove);
           }
         }
-        commandExecutor._logger.FinishMovingItem(originalPath, newPath);
+        this._logger.FinishMovingItem(originalPath, newPath);
       }
     }
 
@@ -243,11 +229,11 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
     {
       foreach (IFilesystemItemData item in itemsToMove)
       {
-        ItemPath relativePath = ((IItemMetadata) item).Path.CreateRelativePathFrom(originalPath);
+        ItemPath relativePath = item.Path.CreateRelativePathFrom(originalPath);
         if (relativePath.Count == 0)
-          yield return (IItemData) new FilesystemCommandExecutor.TreeRebasingItemData((IItemData) item, newPath.Concatenate(relativePath), new Guid?(newParentId));
+          yield return new TreeRebasingItemData(item, newPath.Concatenate(relativePath), newParentId);
         else
-          yield return (IItemData) new FilesystemCommandExecutor.TreeRebasingItemData((IItemData) item, newPath.Concatenate(relativePath), new Guid?());
+          yield return new TreeRebasingItemData(item, newPath.Concatenate(relativePath), null);
       }
     }
 
@@ -261,23 +247,19 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
     {
       List<IFilesystemItemData> results = new List<IFilesystemItemData>();
       Queue<IFilesystemItemData> processQueue = new Queue<IFilesystemItemData>();
-      string rootPhysicalPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(path.ThrowIfNull<ItemPath>(nameof (path)), this._serializationFormatter.Extension);
-      Queue<IFilesystemItemData> filesystemItemDataQueue1 = processQueue;
+      string rootPhysicalPath = this._filesystemPathProvider.GetPhysicalPathForItemPath(path.ThrowIfNull(nameof(path)), this._serializationFormatter.Extension);
       // The caller has already checked that the root file exists, so this read is expected to
       // return an item.
-      IFilesystemItemData filesystemItemData1 = await this.ReadItemData(rootPhysicalPath, cancellationToken).ConfigureAwait(false);
-      filesystemItemDataQueue1.Enqueue(filesystemItemData1);
+      processQueue.Enqueue(await this.ReadItemData(rootPhysicalPath, cancellationToken).ConfigureAwait(false));
       while (processQueue.Count > 0)
       {
         cancellationToken.ThrowIfCancellationRequested();
         IFilesystemItemData next = processQueue.Dequeue();
         results.Add(next);
-        Queue<IFilesystemItemData> filesystemItemDataQueue2 = processQueue;
-        IFilesystemItemData[] itemDataArray = await this.ReadItemChildren(next.Path, cancellationToken).ConfigureAwait(false);
-        foreach (IFilesystemItemData filesystemItemData2 in itemDataArray)
-          filesystemItemDataQueue2.Enqueue(filesystemItemData2);
+        foreach (IFilesystemItemData child in await this.ReadItemChildren(next.Path, cancellationToken).ConfigureAwait(false))
+          processQueue.Enqueue(child);
       }
-      return (IReadOnlyList<IFilesystemItemData>) results;
+      return results;
     }
 
     private async Task<IFilesystemItemData> ReadItemData(
@@ -286,17 +268,9 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
     {
       // A null or missing path returns null instead of throwing.
       if (physicalPath == null || !File.Exists(physicalPath))
-        return (IFilesystemItemData) null;
-      FileStream stream = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-      try
-      {
-        return await this._serializationFormatter.ReadSerializedItem((Stream) stream, physicalPath, 0L, cancellationToken).ConfigureAwait(false);
-      }
-      finally
-      {
-        if (stream != null)
-          ((IDisposable) stream).Dispose();
-      }
+        return null;
+      using (FileStream stream = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+        return await this._serializationFormatter.ReadSerializedItem(stream, physicalPath, 0L, cancellationToken).ConfigureAwait(false);
     }
 
     private Task<IFilesystemItemData[]> ReadItemChildren(
@@ -308,16 +282,16 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       // Only files ending in the formatter's extension are read, from the top level of each child
       // directory.
       string filter = string.Intern("*" + this._serializationFormatter.Extension);
-      foreach (string str in (IEnumerable<string>) childrenPathsForItemPaths)
+      foreach (string childrenPath in childrenPathsForItemPaths)
       {
-        if (Directory.Exists(str))
+        if (Directory.Exists(childrenPath))
         {
-          foreach (string file in Directory.EnumerateFiles(str, filter, SearchOption.TopDirectoryOnly))
+          foreach (string file in Directory.EnumerateFiles(childrenPath, filter, SearchOption.TopDirectoryOnly))
             processors.Add(this.ReadItemData(file, cancellationToken));
         }
       }
       // Every child file in all the child directories is read concurrently.
-      return Task.WhenAll<IFilesystemItemData>((IEnumerable<Task<IFilesystemItemData>>) processors);
+      return Task.WhenAll(processors);
     }
 
     /// <summary>
@@ -331,15 +305,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Executio
       public TreeRebasingItemData(IItemData innerItem, ItemPath alteredPath, Guid? newParentId = null) : base(innerItem)
       {
         this._newParentId = newParentId;
-        this.Path = alteredPath.ThrowIfNull<ItemPath>(nameof (alteredPath));
+        this.Path = alteredPath.ThrowIfNull(nameof(alteredPath));
       }
 
       public override Guid ParentId
       {
         get
         {
-          Guid? newParentId = this._newParentId;
-          return !newParentId.HasValue ? base.ParentId : newParentId.GetValueOrDefault();
+          return this._newParentId ?? base.ParentId;
         }
       }
 
