@@ -18,7 +18,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
 
     public FilesystemValidator(ILoggerFactory loggerFactory)
     {
-      this._loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof (loggerFactory));
+      this._loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
       this._logger = loggerFactory.CreateLogger<FilesystemValidator>();
     }
 
@@ -29,7 +29,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     public async Task<bool> ValidateSubtrees(IReadOnlyList<FilesystemTreeSpec> subtrees, FilesystemTreeDataStore dataStore, bool fix, bool trustDataStoreCache, CancellationToken cancellationToken)
     {
-      FilesystemSubtreeDiagnostics[] diagnostics = await Task.WhenAll(subtrees.Select<FilesystemTreeSpec, Task<FilesystemSubtreeDiagnostics>>((Func<FilesystemTreeSpec, Task<FilesystemSubtreeDiagnostics>>) (spec => dataStore.GetDiagnostics(spec, trustDataStoreCache, cancellationToken)))).ConfigureAwait(false);
+      FilesystemSubtreeDiagnostics[] diagnostics = await Task.WhenAll(subtrees.Select(spec => dataStore.GetDiagnostics(spec, trustDataStoreCache, cancellationToken))).ConfigureAwait(false);
       return this.ValidateSubtrees(diagnostics, fix, trustDataStoreCache);
     }
 
@@ -39,24 +39,24 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool ValidateSubtrees(FilesystemSubtreeDiagnostics[] diagnostics, bool fix, bool quick)
     {
-      bool flag1 = true;
+      bool valid = true;
       this._logger.LogTrace("Checking for non-unique paths...");
-      if (!this.CheckForNonUniquePaths((IEnumerable<FilesystemSubtreeDiagnostics>) diagnostics, fix))
-        flag1 = false;
+      if (!this.CheckForNonUniquePaths(diagnostics, fix))
+        valid = false;
       // Capacity is the total item count over all subtrees, since every item id lands in this
       // shared index.
-      Dictionary<Guid, FilesystemValidator.SubtreeItem> subtreeItemsById = new Dictionary<Guid, FilesystemValidator.SubtreeItem>(((IEnumerable<FilesystemSubtreeDiagnostics>) diagnostics).Sum<FilesystemSubtreeDiagnostics>((Func<FilesystemSubtreeDiagnostics, int>) (d => d.ItemMetadataList.Count)));
+      Dictionary<Guid, SubtreeItem> subtreeItemsById = new Dictionary<Guid, SubtreeItem>(diagnostics.Sum(d => d.ItemMetadataList.Count));
       foreach (FilesystemSubtreeDiagnostics diagnostic in diagnostics)
       {
         IDictionary<Guid, IFilesystemItemMetadata> dictionary;
         // The per-subtree index is built even when duplicates are found, so the later checks still
         // run against the surviving copy of each id.
-        if (!this.TryBuildItemIndexAndFindDuplicateIds(diagnostic.Subtree, (IReadOnlyList<IFilesystemItemMetadata>) diagnostic.ItemMetadataList, fix, (IDictionary<Guid, FilesystemValidator.SubtreeItem>) subtreeItemsById, out dictionary))
-          flag1 = false;
+        if (!this.TryBuildItemIndexAndFindDuplicateIds(diagnostic.Subtree, diagnostic.ItemMetadataList, fix, subtreeItemsById, out dictionary))
+          valid = false;
         if (!this.ValidateSubtree(diagnostic, dictionary, fix, quick))
-          flag1 = false;
+          valid = false;
       }
-      return flag1;
+      return valid;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool ValidateSubtree(FilesystemSubtreeDiagnostics diagnostic, IDictionary<Guid, IFilesystemItemMetadata> itemDictionary, bool fix, bool quick)
     {
-      bool flag = true;
+      bool valid = true;
       using (this._logger.BeginScope<ItemPath>(diagnostic.Subtree.Path))
       {
         this._logger.LogTrace("Processing beginning...");
@@ -74,26 +74,26 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
         {
           this._logger.LogTrace("Checking for missing root directory...");
           if (!this.HandleMissingRoot(diagnostic))
-            flag = false;
+            valid = false;
           this._logger.LogTrace("Checking file parsing errors...");
           if (!this.HandleParseErrors(diagnostic.Subtree, diagnostic.ReadErrors))
-            flag = false;
+            valid = false;
         }
         this._logger.LogTrace("Checking for non-included items...");
         if (!this.CheckForNonIncludedItems(diagnostic.Subtree, itemDictionary, fix))
-          flag = false;
+          valid = false;
         this._logger.LogTrace("Ensuring parent/child integrity...");
         if (!this.CheckForInvalidParentRelationships(diagnostic.Subtree, itemDictionary, fix))
-          flag = false;
+          valid = false;
         this._logger.LogTrace("Checking item path/physical path mappings...");
         // The path provider is given only this subtree, so expected locations are worked out
         // against this subtree's own root.
-        FilesystemPathProvider filesystemPathProvider = new FilesystemPathProvider((IReadOnlyList<FilesystemTreeSpec>) new FilesystemTreeSpec[1]
+        FilesystemPathProvider filesystemPathProvider = new FilesystemPathProvider(new FilesystemTreeSpec[]
         {
           diagnostic.Subtree
         }, this._loggerFactory);
-        if (!this.EnsurePhysicalPathIsCorrect(diagnostic.Subtree, itemDictionary, (IFilesystemPathProvider) filesystemPathProvider, fix))
-          flag = false;
+        if (!this.EnsurePhysicalPathIsCorrect(diagnostic.Subtree, itemDictionary, filesystemPathProvider, fix))
+          valid = false;
         if (!quick)
         {
           this._logger.LogTrace("Checking for extra non-serialized-item files...");
@@ -103,7 +103,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
           this.HandleEmptyFolders(diagnostic.Subtree, fix);
         this._logger.LogTrace("Processing complete.");
       }
-      return flag;
+      return valid;
     }
 
     /// <summary>
@@ -113,8 +113,8 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool EnsurePhysicalPathIsCorrect(FilesystemTreeSpec subtree, IDictionary<Guid, IFilesystemItemMetadata> itemDictionary, IFilesystemPathProvider filesystemPathProvider, bool fix)
     {
-      bool flag = true;
-      foreach (IFilesystemItemMetadata filesystemItemMetadata in (IEnumerable<IFilesystemItemMetadata>) itemDictionary.Values)
+      bool valid = true;
+      foreach (IFilesystemItemMetadata filesystemItemMetadata in itemDictionary.Values)
       {
         // Going through Uri.LocalPath normalises the provider's result into a local path that can
         // be compared with the recorded one.
@@ -127,14 +127,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
             string directoryName = Path.GetDirectoryName(localPath);
             if (!Directory.Exists(directoryName))
               Directory.CreateDirectory(directoryName);
-            string path1 = filesystemItemMetadata.PhysicalPath;
+            string sourcePath = filesystemItemMetadata.PhysicalPath;
             // When the paths differ only in letter case, the file is moved to a temporary name
             // first, so the final move makes the new casing stick on case-insensitive filesystems.
             if (filesystemItemMetadata.PhysicalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
             {
-              string path2 = Path.Combine(Path.GetDirectoryName(path1), Guid.NewGuid().ToString() + ".temp");
-              File.Move(path1, path2);
-              path1 = path2;
+              string temporaryPath = Path.Combine(Path.GetDirectoryName(sourcePath), Guid.NewGuid().ToString() + ".temp");
+              File.Move(sourcePath, temporaryPath);
+              sourcePath = temporaryPath;
             }
             // An existing file at the target is never overwritten; validation stops with an
             // exception instead.
@@ -143,14 +143,14 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
               string physicalPath = this.ShortenPhysicalPath(subtree, localPath);
               throw new NonUniquePathException("Unable to move a file " + this.ShortenPhysicalPath(subtree, filesystemItemMetadata.PhysicalPath) + " to " + physicalPath + " because " + physicalPath + " already exists");
             }
-            File.Move(path1, localPath);
+            File.Move(sourcePath, localPath);
             this.LogIssueResolution("[M] " + this.ShortenPhysicalPath(subtree, filesystemItemMetadata.PhysicalPath) + " -> " + this.ShortenPhysicalPath(subtree, localPath));
           }
           else
-            flag = false;
+            valid = false;
         }
       }
-      return flag;
+      return valid;
     }
 
     /// <summary>
@@ -160,51 +160,51 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool CheckForInvalidParentRelationships(FilesystemTreeSpec subtree, IDictionary<Guid, IFilesystemItemMetadata> itemDictionary, bool fix)
     {
-      bool flag = true;
-      bool flag1;
+      bool valid = true;
+      bool removedOrphan;
       do
       {
-        flag1 = false;
-        List<Guid> guidList = new List<Guid>();
-        foreach (IFilesystemItemMetadata filesystemItemMetadata1 in (IEnumerable<IFilesystemItemMetadata>) itemDictionary.Values)
+        removedOrphan = false;
+        List<Guid> removedIds = new List<Guid>();
+        foreach (IFilesystemItemMetadata itemMetadata in itemDictionary.Values)
         {
           // The subtree root has no parent inside the subtree, and with ChildrenOnly scope the
           // root is not serialized, so the root's direct children need none either; both are skipped.
-          if (!filesystemItemMetadata1.Path.Equals(subtree.Path))
+          if (!itemMetadata.Path.Equals(subtree.Path))
           {
-            if (subtree.Scope != TreeScope.ChildrenOnly || !filesystemItemMetadata1.Path.CreateParentPath().Equals(subtree.Path))
+            if (subtree.Scope != TreeScope.ChildrenOnly || !itemMetadata.Path.CreateParentPath().Equals(subtree.Path))
             {
-              IFilesystemItemMetadata filesystemItemMetadata2;
-              if (!itemDictionary.TryGetValue(filesystemItemMetadata1.ParentId, out filesystemItemMetadata2))
+              IFilesystemItemMetadata parentMetadata;
+              if (!itemDictionary.TryGetValue(itemMetadata.ParentId, out parentMetadata))
               {
-                guidList.Add(filesystemItemMetadata1.Id);
-                flag1 = true;
-                this.LogOrphanParentId(subtree, filesystemItemMetadata1, fix);
+                removedIds.Add(itemMetadata.Id);
+                removedOrphan = true;
+                this.LogOrphanParentId(subtree, itemMetadata, fix);
                 if (fix)
                 {
-                  File.Delete(filesystemItemMetadata1.PhysicalPath);
-                  this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtree, filesystemItemMetadata1.PhysicalPath));
+                  File.Delete(itemMetadata.PhysicalPath);
+                  this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtree, itemMetadata.PhysicalPath));
                 }
                 else
-                  flag = false;
+                  valid = false;
               }
-              else if (!filesystemItemMetadata2.Path.Equals(filesystemItemMetadata1.Path.CreateParentPath()))
+              else if (!parentMetadata.Path.Equals(itemMetadata.Path.CreateParentPath()))
               {
-                guidList.Add(filesystemItemMetadata1.Id);
-                string message = "INVALID PATH: Item " + this.ShortenItemPath(subtree, filesystemItemMetadata1.Path) + " did not match parent item path, " + Environment.NewLine + this.ShortenItemPath(subtree, filesystemItemMetadata2.Path);
-                this.LogIssue(message, false, string.Format("MANUAL FIX: Item path in {0} should be updated to {1}{2}", (object) this.ShortenPhysicalPath(subtree, filesystemItemMetadata1.PhysicalPath), (object) Environment.NewLine, (object) filesystemItemMetadata2.Path.Concatenate(filesystemItemMetadata1.Path.ItemName)), false);
-                flag = false;
+                removedIds.Add(itemMetadata.Id);
+                string message = "INVALID PATH: Item " + this.ShortenItemPath(subtree, itemMetadata.Path) + " did not match parent item path, " + Environment.NewLine + this.ShortenItemPath(subtree, parentMetadata.Path);
+                this.LogIssue(message, false, string.Format("MANUAL FIX: Item path in {0} should be updated to {1}{2}", this.ShortenPhysicalPath(subtree, itemMetadata.PhysicalPath), Environment.NewLine, parentMetadata.Path.Concatenate(itemMetadata.Path.ItemName)), false);
+                valid = false;
               }
             }
           }
         }
         // Removal waits until after the loop because the dictionary can't change while its values
         // are enumerated.
-        foreach (Guid key in guidList)
+        foreach (Guid key in removedIds)
           itemDictionary.Remove(key);
       }
-      while (flag1);
-      return flag;
+      while (removedOrphan);
+      return valid;
     }
 
     /// <summary>
@@ -213,13 +213,13 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool CheckForNonIncludedItems(FilesystemTreeSpec subtree, IDictionary<Guid, IFilesystemItemMetadata> itemDictionary, bool fix)
     {
-      bool flag = true;
-      List<Guid> guidList = new List<Guid>();
-      foreach (IFilesystemItemMetadata filesystemItemMetadata in (IEnumerable<IFilesystemItemMetadata>) itemDictionary.Values)
+      bool valid = true;
+      List<Guid> removedIds = new List<Guid>();
+      foreach (IFilesystemItemMetadata filesystemItemMetadata in itemDictionary.Values)
       {
         if (!subtree.IncludesPath(filesystemItemMetadata.Path, null))
         {
-          guidList.Add(filesystemItemMetadata.Id);
+          removedIds.Add(filesystemItemMetadata.Id);
           this.LogNonIncludedItem(subtree, filesystemItemMetadata, fix);
           if (fix)
           {
@@ -227,12 +227,12 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
             this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtree, filesystemItemMetadata.PhysicalPath));
           }
           else
-            flag = false;
+            valid = false;
         }
       }
-      foreach (Guid key in guidList)
+      foreach (Guid key in removedIds)
         itemDictionary.Remove(key);
-      return flag;
+      return valid;
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
       FilesystemTreeSpec subtree,
       IReadOnlyCollection<FileInfo> ignoredFiles)
     {
-      foreach (FileSystemInfo ignoredFile in (IEnumerable<FileInfo>) ignoredFiles)
+      foreach (FileInfo ignoredFile in ignoredFiles)
       {
         if ((ignoredFile.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
         {
@@ -270,7 +270,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool HandleParseErrors(FilesystemTreeSpec subtree, IReadOnlyCollection<(Exception exception, FileInfo file)> readErrors)
     {
-      foreach ((Exception exception, FileInfo file) in (IEnumerable<(Exception exception, FileInfo file)>) readErrors)
+      foreach ((Exception exception, FileInfo file) in readErrors)
       {
         string message = "CORRUPT FILE: " + this.ShortenPhysicalPath(subtree, file.FullName) + ": " + Environment.NewLine + exception.Message + " - " + exception.InnerException?.Message;
         this.LogIssue(message, false, "MANUAL FIX: delete + pull fresh copy, or hand editing");
@@ -284,19 +284,19 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private void HandleEmptyFolders(FilesystemTreeSpec subtree, bool fix)
     {
-      DirectoryInfo directoryInfo1 = new DirectoryInfo(subtree.PhysicalPath);
-      if (!directoryInfo1.Exists)
+      DirectoryInfo rootDirectory = new DirectoryInfo(subtree.PhysicalPath);
+      if (!rootDirectory.Exists)
         return;
-      foreach (DirectoryInfo directoryInfo2 in directoryInfo1.EnumerateDirectories("*", SearchOption.AllDirectories))
+      foreach (DirectoryInfo directory in rootDirectory.EnumerateDirectories("*", SearchOption.AllDirectories))
       {
-        if (!directoryInfo2.EnumerateFiles("*", SearchOption.AllDirectories).Any<FileInfo>())
+        if (!directory.EnumerateFiles("*", SearchOption.AllDirectories).Any())
         {
-          this.LogEmptyFolder(subtree, directoryInfo2, fix);
+          this.LogEmptyFolder(subtree, directory, fix);
           if (fix)
           {
             // Deleting recursively is fine because only folders with no files below them get here.
-            directoryInfo2.Delete(true);
-            this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtree, directoryInfo2.FullName));
+            directory.Delete(true);
+            this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtree, directory.FullName));
           }
         }
       }
@@ -307,29 +307,29 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// duplicates. On a duplicate, both indexes keep the newer copy, even when the older file could
     /// not be deleted.
     /// </summary>
-    private bool TryBuildItemIndexAndFindDuplicateIds(FilesystemTreeSpec subtree, IReadOnlyList<IFilesystemItemMetadata> metadatas, bool fix, IDictionary<Guid, FilesystemValidator.SubtreeItem> allSubtreesDictionary, out IDictionary<Guid, IFilesystemItemMetadata> dictionary)
+    private bool TryBuildItemIndexAndFindDuplicateIds(FilesystemTreeSpec subtree, IReadOnlyList<IFilesystemItemMetadata> metadatas, bool fix, IDictionary<Guid, SubtreeItem> allSubtreesDictionary, out IDictionary<Guid, IFilesystemItemMetadata> dictionary)
     {
-      Dictionary<Guid, IFilesystemItemMetadata> dictionary1 = new Dictionary<Guid, IFilesystemItemMetadata>(metadatas.Count);
-      bool flag = true;
-      foreach (IFilesystemItemMetadata metadata in (IEnumerable<IFilesystemItemMetadata>) metadatas)
+      Dictionary<Guid, IFilesystemItemMetadata> itemsById = new Dictionary<Guid, IFilesystemItemMetadata>(metadatas.Count);
+      bool valid = true;
+      foreach (IFilesystemItemMetadata metadata in metadatas)
       {
-        FilesystemValidator.SubtreeItem subtreeItem1 = new FilesystemValidator.SubtreeItem(subtree, metadata);
+        SubtreeItem subtreeItem = new SubtreeItem(subtree, metadata);
         if (allSubtreesDictionary.ContainsKey(metadata.Id))
         {
-          FilesystemValidator.SubtreeItem remainingFile;
-          if (!this.HandleDuplicateItemId(subtreeItem1, allSubtreesDictionary[metadata.Id], fix, out remainingFile))
-            flag = false;
-          dictionary1[metadata.Id] = remainingFile.Item;
+          SubtreeItem remainingFile;
+          if (!this.HandleDuplicateItemId(subtreeItem, allSubtreesDictionary[metadata.Id], fix, out remainingFile))
+            valid = false;
+          itemsById[metadata.Id] = remainingFile.Item;
           allSubtreesDictionary[metadata.Id] = remainingFile;
         }
         else
         {
-          dictionary1.Add(metadata.Id, (IFilesystemItemMetadata) metadata);
-          allSubtreesDictionary.Add(metadata.Id, subtreeItem1);
+          itemsById.Add(metadata.Id, metadata);
+          allSubtreesDictionary.Add(metadata.Id, subtreeItem);
         }
       }
-      dictionary = (IDictionary<Guid, IFilesystemItemMetadata>) dictionary1;
-      return flag;
+      dictionary = itemsById;
+      return valid;
     }
 
     /// <summary>
@@ -338,24 +338,24 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private bool CheckForNonUniquePaths(IEnumerable<FilesystemSubtreeDiagnostics> diagnostics, bool fix)
     {
-      Dictionary<string, FilesystemValidator.SubtreeItem> strItemDictionary = new Dictionary<string, FilesystemValidator.SubtreeItem>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
-      bool flag = true;
+      Dictionary<string, SubtreeItem> itemsByPath = new Dictionary<string, SubtreeItem>(StringComparer.OrdinalIgnoreCase);
+      bool valid = true;
       foreach (FilesystemSubtreeDiagnostics diagnostic in diagnostics)
       {
         foreach (IFilesystemItemMetadata itemMetadata in diagnostic.ItemMetadataList)
         {
           string pathString = itemMetadata.Path.ToPathString();
-          FilesystemValidator.SubtreeItem nonUniqueItem = new FilesystemValidator.SubtreeItem(diagnostic.Subtree, itemMetadata);
-          if (strItemDictionary.ContainsKey(pathString))
+          SubtreeItem nonUniqueItem = new SubtreeItem(diagnostic.Subtree, itemMetadata);
+          if (itemsByPath.ContainsKey(pathString))
           {
-            flag = false;
-            this.LogNonUniquePath(nonUniqueItem, strItemDictionary[pathString], fix);
+            valid = false;
+            this.LogNonUniquePath(nonUniqueItem, itemsByPath[pathString], fix);
           }
           else
-            strItemDictionary.Add(pathString, nonUniqueItem);
+            itemsByPath.Add(pathString, nonUniqueItem);
         }
       }
-      return flag;
+      return valid;
     }
 
     /// <summary>
@@ -363,17 +363,17 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// older file is deleted only when both copies sit in the same subtree; across subtrees a
     /// manual fix is needed and false is returned.
     /// </summary>
-    private bool HandleDuplicateItemId(FilesystemValidator.SubtreeItem item1, FilesystemValidator.SubtreeItem item2, bool fix, out FilesystemValidator.SubtreeItem remainingFile)
+    private bool HandleDuplicateItemId(SubtreeItem item1, SubtreeItem item2, bool fix, out SubtreeItem remainingFile)
     {
-      FilesystemValidator.SubtreeItem subtreeItem = item1.Item.LastModified > item2.Item.LastModified ? item2 : item1;
+      SubtreeItem targetDeletion = item1.Item.LastModified > item2.Item.LastModified ? item2 : item1;
       remainingFile = item1.Item.LastModified > item2.Item.LastModified ? item1 : item2;
-      this.LogDuplicateItemId(item1, item2, subtreeItem, fix);
+      this.LogDuplicateItemId(item1, item2, targetDeletion, fix);
       if (!fix)
         return false;
       if (item1.Subtree == item2.Subtree)
       {
-        File.Delete(subtreeItem.Item.PhysicalPath);
-        this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(subtreeItem.Subtree, subtreeItem.Item.PhysicalPath));
+        File.Delete(targetDeletion.Item.PhysicalPath);
+        this.LogIssueResolution("[D] " + this.ShortenPhysicalPath(targetDeletion.Subtree, targetDeletion.Item.PhysicalPath));
         return true;
       }
       return false;
@@ -381,23 +381,23 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
 
     private void LogInvalidPhysicalPath(FilesystemTreeSpec subtree, IFilesystemItemMetadata item, string expectedPhysicalPath, bool fixing) => this.LogIssue("INCORRECT FILE PATH: " + this.ShortenItemPath(subtree, item.Path) + ", " + Environment.NewLine + "found:    " + this.ShortenPhysicalPath(subtree, item.PhysicalPath) + ", " + Environment.NewLine + "expected: " + this.ShortenPhysicalPath(subtree, expectedPhysicalPath), fixing, "Fix will move to correct location", false);
 
-    private void LogOrphanParentId(FilesystemTreeSpec subtree, IFilesystemItemMetadata orphanItem, bool fixing) => this.LogIssue(string.Format("ORPHAN ITEM: {0}, {1}parent {2} not serialized", (object) this.ShortenPhysicalPath(subtree, orphanItem.PhysicalPath), (object) Environment.NewLine, (object) orphanItem.ParentId), fixing, "Fix will delete orphan file", false);
+    private void LogOrphanParentId(FilesystemTreeSpec subtree, IFilesystemItemMetadata orphanItem, bool fixing) => this.LogIssue(string.Format("ORPHAN ITEM: {0}, {1}parent {2} not serialized", this.ShortenPhysicalPath(subtree, orphanItem.PhysicalPath), Environment.NewLine, orphanItem.ParentId), fixing, "Fix will delete orphan file", false);
 
     private void LogNonIncludedItem(FilesystemTreeSpec subtree, IFilesystemItemMetadata item, bool fixing) => this.LogIssue("EXTRA ITEM: " + this.ShortenItemPath(subtree, item.Path) + " is not included, but is serialized as " + Environment.NewLine + this.ShortenPhysicalPath(subtree, item.PhysicalPath), fixing, "Fix will delete file", false);
 
     private void LogEmptyFolder(FilesystemTreeSpec subtree, DirectoryInfo emptyFolder, bool fixing) => this.LogIssue("EMPTY FOLDER: " + this.ShortenPhysicalPath(subtree, emptyFolder.FullName), fixing, "Fix will delete empty folder", true);
 
-    private void LogDuplicateItemId(FilesystemValidator.SubtreeItem item1, FilesystemValidator.SubtreeItem item2, FilesystemValidator.SubtreeItem targetDeletion, bool fixing)
+    private void LogDuplicateItemId(SubtreeItem item1, SubtreeItem item2, SubtreeItem targetDeletion, bool fixing)
     {
       string fixActionDescription = "Fix removes older file " + targetDeletion.Item.PhysicalPath;
       if (item1.Subtree != item2.Subtree)
         fixActionDescription = "MANUAL FIX: Modify your serialization configurations to include the item only once, then delete one of the duplicate files";
-      this.LogIssue(string.Format("DUPLICATE ID: {0} found in {1}{2}, and {3}{4}", (object) item1.Item.Id, (object) Environment.NewLine, (object) item1.Item.PhysicalPath, (object) Environment.NewLine, (object) item2.Item.PhysicalPath), fixing, fixActionDescription, false);
+      this.LogIssue(string.Format("DUPLICATE ID: {0} found in {1}{2}, and {3}{4}", item1.Item.Id, Environment.NewLine, item1.Item.PhysicalPath, Environment.NewLine, item2.Item.PhysicalPath), fixing, fixActionDescription, false);
     }
 
-    private void LogNonUniquePath(FilesystemValidator.SubtreeItem item1, FilesystemValidator.SubtreeItem item2, bool fixing)
+    private void LogNonUniquePath(SubtreeItem item1, SubtreeItem item2, bool fixing)
     {
-      this.LogIssue(string.Format("NON-UNIQUE ITEM PATH: {0} found in {1}{2}, and {3}{4}", (object) item1.Item.Path, (object) Environment.NewLine, (object) item1.Item.PhysicalPath, (object) Environment.NewLine, (object) item2.Item.PhysicalPath), fixing, "MANUAL FIX: rename one of the items (change 'path' in file, run fix) so they have unique item paths", false);
+      this.LogIssue(string.Format("NON-UNIQUE ITEM PATH: {0} found in {1}{2}, and {3}{4}", item1.Item.Path, Environment.NewLine, item1.Item.PhysicalPath, Environment.NewLine, item2.Item.PhysicalPath), fixing, "MANUAL FIX: rename one of the items (change 'path' in file, run fix) so they have unique item paths", false);
       if (!fixing)
         return;
       // Stops the whole run, so fix mode never deletes or moves files while two items share one
@@ -434,13 +434,13 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
     /// </summary>
     private void LogIssue(string message, bool fixing, string fixActionDescription, bool warning = false)
     {
-      string message1 = "> " + fixActionDescription;
+      string fixMessage = "> " + fixActionDescription;
       if (warning)
       {
         this._logger.LogWarning(message);
         if (fixing)
           return;
-        this._logger.LogWarning(message1);
+        this._logger.LogWarning(fixMessage);
         this._logger.LogInformation(string.Empty);
       }
       else
@@ -448,7 +448,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Validati
         this._logger.LogError(message);
         if (fixing)
           return;
-        this._logger.LogWarning(message1);
+        this._logger.LogWarning(fixMessage);
         this._logger.LogInformation(string.Empty);
       }
     }
