@@ -80,15 +80,15 @@ namespace Sitecore.ZalneVio.Serialization.Client.Comparison
       // Fields on both sides are reported only when IsFieldDifferent finds a difference.
       foreach (var rightField in rightFieldIndex)
       {
-        var svf = rightField.Value;
-        if (!leftFieldIndex.TryGetValue(svf.FieldId, out var rightFieldValue))
+        var rightFieldValue = rightField.Value;
+        if (!leftFieldIndex.TryGetValue(rightFieldValue.FieldId, out var leftFieldValue))
         {
           continue;
         }
 
-        if (IsFieldDifferent(rightFieldValue, svf))
+        if (IsFieldDifferent(leftFieldValue, rightFieldValue))
         {
-          results.Add(new FieldComparisonResult(rightFieldValue, svf));
+          results.Add(new FieldComparisonResult(leftFieldValue, rightFieldValue));
         }
       }
 
