@@ -27,22 +27,22 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Configur
     {
       base.Validate();
       if (string.IsNullOrWhiteSpace(this.Name))
-        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) was null or empty.", (object) "Name", (object) this.Path));
+        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) was null or empty.", "Name", this.Path));
       if (string.IsNullOrWhiteSpace(this.Database))
-        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}): {2} was null or empty.", (object) this.Name, (object) this.Path, (object) "Database"));
+        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}): {2} was null or empty.", this.Name, this.Path, "Database"));
       if (string.IsNullOrWhiteSpace(this.PhysicalPath))
-        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) {2} was null or empty.", (object) this.Name, (object) this.Path, (object) "PhysicalPath"));
+        throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) {2} was null or empty.", this.Name, this.Path, "PhysicalPath"));
       if (this.Rules == null)
         return;
-      HashSet<string> hashSet = new HashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+      HashSet<string> aliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       // Rules without an alias are not checked for duplicates.
-      foreach (FilesystemTreeSpecRule rule in (IEnumerable<TreeSpecRule>) this.Rules)
+      foreach (FilesystemTreeSpecRule rule in this.Rules)
       {
         if (!string.IsNullOrWhiteSpace(rule.Alias))
         {
-          if (hashSet.Contains(rule.Alias))
-            throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) found duplicate path alias '{2}' which was already defined in another rule, in rule {3}.", (object) this.Name, (object) this.Path, (object) rule.Alias, (object) rule.Path));
-          hashSet.Add(rule.Alias);
+          if (aliases.Contains(rule.Alias))
+            throw new InvalidConfigurationException(string.Format("Subtree {0} (Path: {1}) found duplicate path alias '{2}' which was already defined in another rule, in rule {3}.", this.Name, this.Path, rule.Alias, rule.Path));
+          aliases.Add(rule.Alias);
         }
       }
     }

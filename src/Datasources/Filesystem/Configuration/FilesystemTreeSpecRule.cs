@@ -25,13 +25,13 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Configur
         // Validates with false as the second argument; the more specific alias checks follow.
         this.Validate(parent, false);
         if (this.Scope.HasValue)
-          throw new InvalidConfigurationException(string.Format("Subtree path {0} contained rule for {1} has both a path alias as well as a scope defined. Path aliases always apply to the path and any serialized descendants; they do not have a scope.", (object) parent.Path, (object) this.Path));
+          throw new InvalidConfigurationException(string.Format("Subtree path {0} contained rule for {1} has both a path alias as well as a scope defined. Path aliases always apply to the path and any serialized descendants; they do not have a scope.", parent.Path, this.Path));
         if (this.Path is ItemPathMatch)
-          throw new InvalidConfigurationException(string.Format("Subtree path {0} contained match rule for {1} that was also a path alias. Path aliases can only be defined on rules that resolve to a single path.", (object) parent.Path, (object) this.Path));
+          throw new InvalidConfigurationException(string.Format("Subtree path {0} contained match rule for {1} that was also a path alias. Path aliases can only be defined on rules that resolve to a single path.", parent.Path, this.Path));
         if (!Regex.IsMatch(this.Alias, "^[A-Za-z0-9 \\-_]+$"))
-          throw new InvalidConfigurationException(string.Format("Subtree path {0} defined rule for {1} that contained a path alias {2} with invalid characters. Aliases must contain only letters, numbers, spaces, hyphens, or underscores.", (object) parent.Path, (object) this.Path, (object) this.Alias));
+          throw new InvalidConfigurationException(string.Format("Subtree path {0} defined rule for {1} that contained a path alias {2} with invalid characters. Aliases must contain only letters, numbers, spaces, hyphens, or underscores.", parent.Path, this.Path, this.Alias));
         if (this.Alias.Equals(parent.Path.ItemName, StringComparison.OrdinalIgnoreCase))
-          throw new InvalidConfigurationException(string.Format("Subtree path {0} defined rule for {1} that contained path alias {2} with the same name as the root subtree item, {3}. Please use a unique alias name.", (object) parent.Path, (object) this.Path, (object) this.Alias, (object) parent.Path.ItemName));
+          throw new InvalidConfigurationException(string.Format("Subtree path {0} defined rule for {1} that contained path alias {2} with the same name as the root subtree item, {3}. Please use a unique alias name.", parent.Path, this.Path, this.Alias, parent.Path.ItemName));
       }
     }
   }

@@ -16,10 +16,10 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Filesystem.Query
 
     public bool RootExists { get; set; }
 
-    public IReadOnlyCollection<FileInfo> IgnoredFiles { get; internal set; } = (IReadOnlyCollection<FileInfo>) Array.Empty<FileInfo>();
+    public IReadOnlyCollection<FileInfo> IgnoredFiles { get; internal set; } = Array.Empty<FileInfo>();
 
-    public IReadOnlyList<IFilesystemItemMetadata> ItemMetadataList { get; internal set; } = (IReadOnlyList<IFilesystemItemMetadata>) Array.Empty<IFilesystemItemMetadata>();
+    public IReadOnlyList<IFilesystemItemMetadata> ItemMetadataList { get; internal set; } = Array.Empty<IFilesystemItemMetadata>();
 
-    public IReadOnlyCollection<(Exception exception, FileInfo file)> ReadErrors { get; internal set; } = (IReadOnlyCollection<(Exception, FileInfo)>) Array.Empty<(Exception, FileInfo)>();
+    public IReadOnlyCollection<(Exception exception, FileInfo file)> ReadErrors { get; internal set; } = Array.Empty<(Exception, FileInfo)>();
   }
 }

@@ -304,7 +304,7 @@ namespace Sitecore.ZalneVio.Serialization.Client.Datasources.Sc.Query
         return Enumerable.Empty<ScItemMetadata>();
       }
 
-      using var scope2 = _logger.BeginScope($"GraphQL> Get metadata ({_databaseName}; {specs.Length} specs, {scope})");
+      using var logScope = _logger.BeginScope($"GraphQL> Get metadata ({_databaseName}; {specs.Length} specs, {scope})");
 
       // Single-item specs are grouped into batches of up to 26 per request. Wider scopes send one
       // request per root, because each can return a whole subtree.
